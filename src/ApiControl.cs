@@ -9,6 +9,8 @@ using System.Diagnostics;
 using MySql.Data.MySqlClient;
 using System.Xml.Linq;
 using Newtonsoft.Json.Serialization;
+using Newtonsoft.Json.Linq;
+using System.Threading;
 using Unosquare.Net;
 
 namespace DSAssist
@@ -41,6 +43,297 @@ namespace DSAssist
                 return false;
             }
         }
-       
+
+        [WebApiHandler(HttpVerbs.Get, RelativePath + "get/status")]
+        public bool getStatus(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.local));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Get, RelativePath + "get/settings")]
+        public bool getSettings(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(new
+                {
+                    dbuser = LocalMonitor.db_Username,
+                    connectionTimeout = LocalMonitor.local.connectionTimeout,
+                    skipErrors = LocalMonitor.skipErrors,
+                    smtp = new SMTPSettings(),
+                    backup = Backup.BackupSettingsAndStatus
+                }));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/setIP")]
+        public bool setIP(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                LocalMonitor.local.setAttribute("IP", context.ParseJson<IpAddress>().Address);
+                LocalMonitor.local.ipquery = false;
+                DataStore.SaveAll();
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.local.ip));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/credentials")]
+        public bool credentials(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<JObject>();
+                LocalMonitor.db_Username = (string)body["user"];
+                LocalMonitor.db_Password = (string)body["password"];
+                LocalMonitor.local.dbuser = LocalMonitor.db_Username;
+                LocalMonitor.local.connectionTimeout = (int)body["connectionTimeout"];
+                DataStore.SaveAll();
+                return context.JsonResponse(JsonConvert.SerializeObject("Credentials saved"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/checkConnection")]
+        public bool checkConnection(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<JObject>();
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.checkConnectionToServers((string)body["user"], (string)body["password"])));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/skipErrors")]
+        public bool skipErrors(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                LocalMonitor.skipErrors = context.ParseJson<MySQLError[]>();
+                DataStore.SaveAll();
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.skipErrors));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/smtp")]
+        public bool smtp(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<JObject>();
+                Alert.isEnabled = (bool)body["isEnabled"];
+                Alert.triggerAlert = (int)body["triggerAlert"];
+                Alert.minutesAlert = (int)body["minutesAlert"];
+                Alert.from = (string)body["from"];
+                Alert.to = (string)body["to"];
+                Alert.configSMTP((string)body["username"] ?? "", (string)body["password"] ?? "", (string)body["server"] ?? "", (int)body["port"]);
+                DataStore.SaveAll();
+                return context.JsonResponse(JsonConvert.SerializeObject(new SMTPSettings()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/backupSettings")]
+        public bool backupSettings(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<BackupSettingsAndStatus>();
+                Backup.SaveBackupSettings(body.Enabled, body.Cron, body.ExcludeLogAndHistory, body.BackupLocation, body.CleanupBackupFiles, body.NumberOfBackupFiles);
+                return context.JsonResponse(JsonConvert.SerializeObject(Backup.BackupSettingsAndStatus));
+            }
+            catch (ApplicationException e)
+            {
+                context.Response.StatusCode = 400;
+                return context.JsonResponse(JsonConvert.SerializeObject(e.Message));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/backupNow")]
+        public bool backupNow(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<BackupSettingsAndStatus>();
+                new Thread(() => Backup.BackupNow(body.BackupLocation, body.ExcludeLogAndHistory)).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Backup started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/stopDs")]
+        public bool stopDs(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                LocalMonitor.stopDs();
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.service_DualShield.Status.ToString()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/startDs")]
+        public bool startDs(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                LocalMonitor.startDs();
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.service_DualShield.Status.ToString()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/toggleDs")]
+        public bool toggleDs(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                LocalMonitor.toggleDs();
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.service_DualShield.Status.ToString()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/toggleMySql")]
+        public bool toggleMySql(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                LocalMonitor.toggleMySql();
+                return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.service_MySQL.Status.ToString()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/skipError")]
+        public bool skipError(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                LocalMonitor.skipError(context.ParseJson<IpAddress>().Address);
+                return context.JsonResponse(JsonConvert.SerializeObject("Skipped one error"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/skipAllErrors")]
+        public bool skipAllErrors(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var ip = context.ParseJson<IpAddress>().Address;
+                new Thread(() => LocalMonitor.skipAllErrors(ip)).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Skipping all errors"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Get, RelativePath + "get/debugReport")]
+        public bool debugReport(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(DataStore.generateDebugReport()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Get, RelativePath + "get/operationStatus")]
+        public bool operationStatus(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(new
+                {
+                    DataStore.cloneStatus,
+                    DataStore.zipPercentage,
+                    DataStore.sending,
+                    DataStore.deploying,
+                    DataStore.listeningForFile,
+                    DataStore.rebuildStatus,
+                    DataStore.repairStatus,
+                    DataStore.clusterDestructionStatus,
+                    backup = Backup.BackupSettingsAndStatus
+                }));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
     }
 }

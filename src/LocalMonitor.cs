@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceProcess;
 using Microsoft.Win32;
-using static DSAssist.MySQL;
 using MySql.Data.MySqlClient;
 using System.Net;
 using System.Net.Sockets;
@@ -790,7 +789,7 @@ namespace DSAssist
                     Environments = Env.Descendants("Environment"),
                     Resources = Env.Descendants("Resource")
                 });
-                foreach(var sso in xdoc.XPathEvaluate("//Service[@name='SSO']/Connector/@port").Cast<XAttribute>())
+                foreach(var sso in ((IEnumerable<object>)xdoc.XPathEvaluate("//Service[@name='SSO']/Connector/@port")).Cast<XAttribute>())
                 {
                     dualShield_PingPort = int.Parse(sso.Value);
                     break;

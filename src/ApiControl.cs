@@ -87,6 +87,7 @@ namespace DSAssist
                 LocalMonitor.local.setAttribute("IP", context.ParseJson<IpAddress>().Address);
                 LocalMonitor.local.ipquery = false;
                 DataStore.SaveAll();
+                LocalMonitor.FindAllReplicationNodes();
                 return context.JsonResponse(JsonConvert.SerializeObject(LocalMonitor.local.ip));
             }
             catch (Exception e)

@@ -221,9 +221,9 @@ namespace DSAssist
 
                     if (settings.Element("BackupSettings") != null)
                     {
-                        Backup.BackupSettingsAndStatus.Cron = settings.Element("BackupSettings").Attribute("Cron").Value;
+                        Backup.BackupSettingsAndStatus.Cron = settings.Element("BackupSettings").Attribute("Cron")?.Value;
                         Backup.BackupSettingsAndStatus.ExcludeLogAndHistory = bool.Parse(settings.Element("BackupSettings").Attribute("ExcludeLogAndHistory").Value);
-                        Backup.BackupSettingsAndStatus.BackupLocation = settings.Element("BackupSettings").Attribute("BackupLocation").Value;
+                        Backup.BackupSettingsAndStatus.BackupLocation = settings.Element("BackupSettings").Attribute("BackupLocation")?.Value;
                         Backup.BackupSettingsAndStatus.Enabled = bool.Parse(settings.Element("BackupSettings").Attribute("Enabled").Value);
                         Backup.BackupSettingsAndStatus.CleanupBackupFiles = bool.Parse(settings.Element("BackupSettings").Attribute("CleanupBackupFiles").Value);
                         Backup.BackupSettingsAndStatus.NumberOfBackupFiles = int.Parse(settings.Element("BackupSettings").Attribute("NumberOfBackupFiles").Value);

@@ -33,6 +33,7 @@ bind-address=0.0.0.0
 datadir=${WIN//\\/\\\\}\\\\mysql\\\\data
 socket=${WIN//\\/\\\\}\\\\mysql\\\\mysql.sock
 lower_case_table_names=1
+binlog_format=ROW
 skip-name-resolve
 INI
 # The server's service program: keeps running until it is stopped; found as process "tomcat8".

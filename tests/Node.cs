@@ -88,7 +88,7 @@ namespace DSAssist.Tests
             service = null;
         }
 
-        bool Answers()
+        public bool Answers()
         {
             try { Send(new HttpRequestMessage(HttpMethod.Options, Url("post/x"))); return true; }
             catch (Exception) { return false; }
@@ -125,7 +125,7 @@ namespace DSAssist.Tests
         void KillInstall()
         {
             var pattern = "'[" + Dir[0] + "]" + Dir.Substring(1) + "/'";
-            Shell("pkill -f " + pattern + "; true", false);
+            Shell("pkill -f " + pattern + "; for i in $(seq 50); do pgrep -f " + pattern + " > /dev/null || exit 0; sleep 0.2; done; pkill -9 -f " + pattern + "; true", false);
             WaitFor(() => Shell("pgrep -f " + pattern + " || true", false).Trim() == "", 30, "the node's processes to end");
         }
 

@@ -71,22 +71,23 @@ namespace System.ServiceProcess
         public void Start()
         {
             var words = SplitCommandLine((string)Read("ImagePath") ?? throw new InvalidOperationException("Service " + ServiceName + " was not found"));
-            words[0] = words[0].Replace('\\', '/');
-            if (IsAssembly(words[0])) words.Insert(0, "mono");
+            var program = words[0] = words[0].Replace('\\', '/');
+            if (IsAssembly(program)) words.Insert(0, "mono");
             // Started apart from the caller, as the service manager starts it; its own input and output go nowhere.
             var script = "\"$0\" \"$@\" </dev/null >/dev/null 2>&1 & echo $!";
-            var shell = new ProcessStartInfo("/bin/sh", "-c " + Quote(script) + " " + string.Join(" ", words.Select(Quote))) { UseShellExecute = false, RedirectStandardOutput = true };
+            var shell = new ProcessStartInfo("/bin/sh", "-c " + Quote(script) + " " + string.Join(" ", words.Select(Quote))) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(program) };
             using (var process = Process.Start(shell))
             using (var key = Registry.LocalMachine.OpenSubKey(ServicesKey + "\\" + ServiceName, true))
                 key.SetValue("ProcessId", int.Parse(process.StandardOutput.ReadToEnd().Trim()), RegistryValueKind.DWord);
         }
 
-        /// <summary>Asks the service's process to end; returns before it has ended.</summary>
+        /// <summary>Asks the service's process to end and gives it half a minute to do so.</summary>
         public void Stop()
         {
             if (Status != ServiceControllerStatus.Running)
                 throw new InvalidOperationException("Service " + ServiceName + " is not running");
             Syscall.kill(Convert.ToInt32(Read("ProcessId")), Signum.SIGTERM);
+            for (var i = 0; i < 300 && Status == ServiceControllerStatus.Running; i++) System.Threading.Thread.Sleep(100);
         }
 
         private object Read(string value)
@@ -165,9 +166,12 @@ namespace System.ServiceProcess
             }
         }
 
+        /// <summary>Stops the service when it runs, then removes its key.</summary>
         public override void Uninstall(IDictionary savedState)
         {
             base.Uninstall(savedState);
+            var service = new ServiceController(ServiceName);
+            if (service.Status == ServiceControllerStatus.Running) service.Stop();
             Registry.LocalMachine.DeleteSubKeyTree(ServiceController.ServicesKey + "\\" + ServiceName, false);
         }
     }

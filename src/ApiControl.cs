@@ -298,6 +298,237 @@ namespace DSAssist
             }
         }
 
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/checkServerConfig")]
+        public bool checkServerConfig(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var result = new ReplicationConfigResult();
+                LocalMonitor.checkServerConfig(ref result);
+                return context.JsonResponse(JsonConvert.SerializeObject(result));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/modifyMySQLConfig")]
+        public bool modifyMySQLConfig(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<JObject>();
+                return context.JsonResponse(JsonConvert.SerializeObject(Replication.modifyMySQLConfig((int)body["serverid"], body["cluster"].ToObject<string[]>(),
+                    (bool)body["skipCommonErrors"], (bool)body["excludeLogTables"])));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/setupSelfAsNode")]
+        public bool setupSelfAsNode(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(Replication.setupSelfAsNode(context.ParseJson<ReplicationConfigResult[]>())));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Get, RelativePath + "get/replicationSettings")]
+        public bool replicationSettings(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(Replication.checkReplicationSettings()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/destroyCluster")]
+        public bool destroyCluster(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                new Thread(() => Replication.destroyCluster()).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Cluster destruction started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/repairReplication")]
+        public bool repairReplication(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var backupRequired = (bool)context.ParseJson<JObject>()["backupRequired"];
+                new Thread(() => Replication.RepairReplication(backupRequired)).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Repair started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/rebuildReplication")]
+        public bool rebuildReplication(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var request = context.ParseJson<ServerRebuildRequest>();
+                new Thread(() => Replication.RebuildReplication(request)).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Rebuild started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/backupDbForRebuild")]
+        public bool backupDbForRebuild(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var ip = context.ParseJson<IpAddress>().Address;
+                new Thread(() => Replication.CreateDatabaseBackupForRebuild(ip)).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Backup for " + ip + " started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/testReceive")]
+        public bool testReceive(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(DataStore.testReceiveThread()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/testSend")]
+        public bool testSend(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(DataStore.testSending(context.ParseJson<IpAddress>().Address)));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/receiveClone")]
+        public bool receiveClone(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                return context.JsonResponse(JsonConvert.SerializeObject(DataStore.startListen()));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/sendClone")]
+        public bool sendClone(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var ip = context.ParseJson<IpAddress>().Address;
+                new Thread(() => { if (DataStore.zipDualShield()) DataStore.sendZippedDualShield(ip); }).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Clone to " + ip + " started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/unpackClone")]
+        public bool unpackClone(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<JObject>();
+                new Thread(() => DataStore.unpackDualShield((bool)body["custom"], (string)body["customPath"])).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Unpacking started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/deployClone")]
+        public bool deployClone(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<JObject>();
+                DataStore.deploying = true;
+                new Thread(() => DataStore.deployClone((int)body["jvmms"], (int)body["jvmmx"], (bool)body["custom"], (string)body["customPath"],
+                    (string)body["ipAddress"], body["options"].ToObject<string[]>())).Start();
+                return context.JsonResponse(JsonConvert.SerializeObject("Deployment started"));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
+        [WebApiHandler(HttpVerbs.Post, RelativePath + "post/changeDSPath")]
+        public bool changeDSPath(WebServer server, HttpListenerContext context)
+        {
+            try
+            {
+                var body = context.ParseJson<JObject>();
+                DataStore.changeDSPath((string)body["file"], (string)body["oldPath"], (string)body["newPath"]);
+                return context.JsonResponse(JsonConvert.SerializeObject("Path changed in " + (string)body["file"]));
+            }
+            catch (Exception e)
+            {
+                DataStore.WriteLog("API Error " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
+            }
+        }
+
         [WebApiHandler(HttpVerbs.Get, RelativePath + "get/debugReport")]
         public bool debugReport(WebServer server, HttpListenerContext context)
         {

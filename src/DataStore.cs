@@ -438,7 +438,7 @@ namespace DSAssist
                                 var folderName = directory.Substring(separatorIndex == -1 ? 0 : separatorIndex + 1);
                                 foreach (ZipEntry file in zip.Entries)
                                 {
-                                    if (file.FileName.ToLower().Split('\\').First().Contains(folderName))
+                                    if (file.FileName.ToLower().Split('\\').First().Contains(folderName.ToLower()))
                                     {
                                         excludedEntries.Add(file);
                                     }
@@ -1028,7 +1028,7 @@ namespace DSAssist
                 tempServerSock.AcceptAsync(e);
 
                 int waitCounter = 0;
-                while (!tempServerSock.Connected) //Wait 10 seconds for connection, or cancel
+                while (e.AcceptSocket?.Connected != true) //Wait 10 seconds for connection, or cancel
                 {
                     waitCounter += 100;
                     System.Threading.Thread.Sleep(100);

@@ -29,17 +29,19 @@ namespace DSAssist.Tests
             Bin = Dir + "/bin";
             if (netNsIndex > 0)
             {
+                // Each namespace hangs on one bridge, so that the nodes reach each other and this machine reaches them.
                 NetNs = "dstest" + netNsIndex;
-                Address = "10.213." + netNsIndex + ".2";
-                Shell("ip netns del " + NetNs + " 2>/dev/null; ip link del v-" + NetNs + " 2>/dev/null; ip netns add " + NetNs +
+                Address = "10.213.0." + (10 + netNsIndex);
+                Shell("ip link show br-dstest > /dev/null 2>&1 || { ip link add br-dstest type bridge && ip addr add 10.213.0.1/24 dev br-dstest && ip link set br-dstest up; }" +
+                      " && { ip netns del " + NetNs + " 2>/dev/null; ip link del v-" + NetNs + " 2>/dev/null; true; } && ip netns add " + NetNs +
                       " && ip link add v-" + NetNs + " type veth peer name n-" + NetNs + " && ip link set n-" + NetNs + " netns " + NetNs +
-                      " && ip addr add 10.213." + netNsIndex + ".1/24 dev v-" + NetNs + " && ip link set v-" + NetNs + " up" +
+                      " && ip link set v-" + NetNs + " master br-dstest && ip link set v-" + NetNs + " up" +
                       " && ip netns exec " + NetNs + " sh -c 'ip addr add " + Address + "/24 dev n-" + NetNs +
                       " && ip link set n-" + NetNs + " up && ip link set lo up'", false);
             }
             else Address = "127.0.0.1";
             KillInstall();
-            Shell("rm -rf " + Dir + " && mkdir -p " + Dir + " && cp -r " + Repo + "/src/bin/" + Configuration() + "/net48 " + Bin, false);
+            Shell("rm -rf " + Dir + " && mkdir -p " + Dir + " && cp -r " + Repo + "/src/bin/" + Configuration() + "/net48 " + Bin + " && rm -f " + Bin + "/cfg.xml " + Bin + "/log.txt", false);
         }
 
         /// <summary>Lays out the stand-in install and starts its two services.</summary>
@@ -52,8 +54,7 @@ namespace DSAssist.Tests
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = input != null
             };
-            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Dir + "/registry";
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            SetEnvironment(info);
             using (var process = Process.Start(info))
             {
                 if (input != null) { process.StandardInput.Write(input); process.StandardInput.Close(); }
@@ -65,6 +66,21 @@ namespace DSAssist.Tests
             }
         }
 
+        /// <summary>The node's registry, and the Windows host's folders and tools that cloning uses (stubs/windows).</summary>
+        void SetEnvironment(ProcessStartInfo info)
+        {
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Dir + "/registry";
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["programfiles"] = Dir + "/programfiles";
+            info.EnvironmentVariables["systemroot"] = Dir + "/windows";
+            info.EnvironmentVariables["PATH"] = Repo + "/stubs/windows:" + Environment.GetEnvironmentVariable("PATH");
+        }
+
+        /// <summary>Lays out what a new Windows host has: its folders, hosts file and registry keys.</summary>
+        public void SetUpWindowsHost() =>
+            Shell("mkdir -p " + Dir + "/programfiles " + Dir + "/windows/System32/drivers/etc && echo '127.0.0.1 localhost' > " + Dir +
+                  "/windows/System32/drivers/etc/hosts && csharp " + Repo + "/stubs/windows/registry.csx", false);
+
         public string Sql(string sql) =>
             Shell("mariadb --socket=" + Install + "/mysql/mysql.sock -u root -N -B dualshield", input: sql);
 
@@ -74,8 +90,7 @@ namespace DSAssist.Tests
             {
                 UseShellExecute = false, WorkingDirectory = Bin
             };
-            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Dir + "/registry";
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            SetEnvironment(info);
             service = Process.Start(info);
             WaitFor(() => Answers(), 60, "the service to answer on 8097");
         }

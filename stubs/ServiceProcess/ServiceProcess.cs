@@ -74,7 +74,8 @@ namespace System.ServiceProcess
             var program = words[0] = words[0].Replace('\\', '/');
             if (IsAssembly(program)) words.Insert(0, "mono");
             // Started apart from the caller, as the service manager starts it; its own input and output go nowhere.
-            var script = "\"$0\" \"$@\" </dev/null >/dev/null 2>&1 & echo $!";
+            // Windows runs a program file without an execute bit (one unpacked from a zip has none).
+            var script = "chmod +x \"$0\" 2>/dev/null; \"$0\" \"$@\" </dev/null >/dev/null 2>&1 & echo $!";
             var shell = new ProcessStartInfo("/bin/sh", "-c " + Quote(script) + " " + string.Join(" ", words.Select(Quote))) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(program) };
             using (var process = Process.Start(shell))
             using (var key = Registry.LocalMachine.OpenSubKey(ServicesKey + "\\" + ServiceName, true))

@@ -38,13 +38,14 @@ skip-name-resolve
 INI
 # The server's service program: keeps running until it is stopped; found as process "tomcat8".
 cp -n /bin/sleep "$DS"/tomcat/bin/tomcat8
-printf '#!/bin/sh\nexec "$(dirname "$0")/tomcat8" infinity\n' > "$DS"/tomcat/bin/tomcat8.exe
+printf '#!/bin/sh\nchmod +x "$(dirname "$0")/tomcat8"\nexec "$(dirname "$0")/tomcat8" infinity\n' > "$DS"/tomcat/bin/tomcat8.exe
 # MySQL's service program: MariaDB (found as process "mysqld") on das.ini less the MySQL-only lines.
 cp -n /usr/sbin/mariadbd "$DS"/mysql/bin/mariadb/mysqld
 cat > "$DS"/mysql/bin/mysqld <<'SH'
 #!/bin/sh
 for a; do case "$a" in --defaults-file=*) ini=$(printf %s "${a#*=}" | tr '\\' '/');; esac; done
 sed -e '/relay-log-info-repository/d' -e '/master-info-repository/d' -e 's|\\\\|/|g' -e 's|\\|/|g' "$ini" > "${ini%.ini}.mariadb.ini"
+chmod +x "$(dirname "$0")/mariadb/mysqld"
 exec "$(dirname "$0")/mariadb/mysqld" --defaults-file="${ini%.ini}.mariadb.ini" --user=root
 SH
 # MySQL's client tools, over TCP as on Windows; a Windows path given to them has backslashes.
@@ -72,4 +73,11 @@ CREATE USER IF NOT EXISTS '$DB_USER'@'%' IDENTIFIED BY '$DB_PASS';
 GRANT ALL PRIVILEGES ON *.* TO '$DB_USER'@'%' WITH GRANT OPTION;
 CREATE TABLE IF NOT EXISTS dualshield.users (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(100) NOT NULL);
 CREATE TABLE IF NOT EXISTS dualshield.log (id INT AUTO_INCREMENT PRIMARY KEY, msg VARCHAR(255));
+-- The cluster's own bookkeeping tables, which destroying a cluster empties.
+CREATE TABLE IF NOT EXISTS dualshield.das_db_server (id INT AUTO_INCREMENT PRIMARY KEY, host VARCHAR(100));
+CREATE TABLE IF NOT EXISTS dualshield.database_server (id INT AUTO_INCREMENT PRIMARY KEY, host VARCHAR(100));
+CREATE TABLE IF NOT EXISTS dualshield.authentication_server (id INT AUTO_INCREMENT PRIMARY KEY, host VARCHAR(100));
+CREATE TABLE IF NOT EXISTS dualshield.jvmobservation (id INT AUTO_INCREMENT PRIMARY KEY, server_id INT);
+CREATE TABLE IF NOT EXISTS dualshield.server_job (id INT AUTO_INCREMENT PRIMARY KEY, server_id INT);
+CREATE TABLE IF NOT EXISTS dualshield.system_job (id INT AUTO_INCREMENT PRIMARY KEY, server_id INT);
 SQL

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Threading;
 using Xunit;
 
 namespace DSAssist.Tests
@@ -139,6 +142,76 @@ namespace DSAssist.Tests
             Alert.configSMTP("mailer", "secret", "", 25);
             Assert.False(Alert.smtp.EnableSsl);
             Assert.Equal("smtp.test.local", Alert.smtp.Host);
+        }
+        /// <summary>A packet of the file transfer: size, packet size, position, length, total sent, both hashes, data.</summary>
+        static byte[] Packet(int fileSize, int position, byte[] data, bool corrupt = false)
+        {
+            var packet = new byte[52 + data.Length];
+            BitConverter.GetBytes(fileSize).CopyTo(packet, 0);
+            BitConverter.GetBytes(packet.Length).CopyTo(packet, 4);
+            BitConverter.GetBytes(position).CopyTo(packet, 8);
+            BitConverter.GetBytes(data.Length).CopyTo(packet, 12);
+            BitConverter.GetBytes(position + data.Length).CopyTo(packet, 16);
+            using (var md5 = MD5.Create())
+            {
+                md5.ComputeHash(packet, 0, 20).CopyTo(packet, 20);
+                md5.ComputeHash(data).CopyTo(packet, 36);
+            }
+            data.CopyTo(packet, 52);
+            if (corrupt) packet[52] ^= 0xff;
+            return packet;
+        }
+
+        /// <summary>Sends a packet and returns the reply's status and resend position.</summary>
+        static Tuple<int, int> Exchange(Socket socket, byte[] packet)
+        {
+            socket.Send(packet);
+            var reply = new byte[256];
+            socket.Receive(reply);
+            using (var md5 = MD5.Create())
+                Assert.Equal(md5.ComputeHash(reply, 0, 16), reply.Skip(16).Take(16).ToArray());
+            return Tuple.Create(BitConverter.ToInt32(reply, 12), BitConverter.ToInt32(reply, 8));
+        }
+
+        [Fact]
+        public void FileTransferAsksAgainForACorruptOrMisorderedPacketAndKeepsTheGoodOnes()
+        {
+            var file = Path.GetTempFileName();
+            var listener = new Thread(() => DataStore.listenFileThread(file));
+            listener.Start();
+            var first = new byte[] { 1, 2, 3, 4, 5 };
+            var second = new byte[] { 6, 7, 8, 9, 10 };
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                Node.WaitFor(() => { try { socket.Connect("127.0.0.1", 8098); return true; } catch (SocketException) { return false; } }, 10, "the listener");
+                Assert.Equal(Tuple.Create(401, 0), Exchange(socket, Packet(10, 0, first, corrupt: true)));
+                Assert.Equal(Tuple.Create(123, 0), Exchange(socket, Packet(10, 5, second)));
+                Assert.Equal(0, Exchange(socket, Packet(10, 0, first)).Item1);
+                Assert.Equal(Tuple.Create(123, 5), Exchange(socket, Packet(10, 0, first)));
+                Assert.Equal(0, Exchange(socket, Packet(10, 5, second)).Item1);
+            }
+            Assert.True(listener.Join(10000));
+            Assert.Equal(first.Concat(second), File.ReadAllBytes(file));
+        }
+
+        [Fact]
+        public void MySqlConfigGetsTheNodesReplicationSettingsInPlaceOfTheOldOnes()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "dsassist-rule-das");
+            Directory.CreateDirectory(dir + "/mysql");
+            File.WriteAllText(dir + "/mysql/das.ini", "[mysqld]\nport=3306\nserver-id = 7\nlog-bin = old.log\nauto-increment-offset = 7\n");
+            LocalMonitor.path_DualShield = dir;
+            LocalMonitor.db_Name = "dualshield";
+            LocalMonitor.db_Username = "nobody";
+            LocalMonitor.db_Password = "none";
+            Replication.modifyMySQLConfig(2, new[] { "10.0.0.1", "10.0.0.2", "10.0.0.3" }, true, true);
+            Assert.Equal(new[]
+            {
+                "[mysqld]", "port=3306", "server-id = 2", "replicate-same-server-id = 0", "auto-increment-increment = 3", "auto-increment-offset = 2",
+                "replicate-do-db = dualshield", "log-bin = " + System.Net.Dns.GetHostName() + ".log", "binlog-do-db = dualshield",
+                "relay-log-info-repository = TABLE", "master-info-repository = TABLE", "slave-skip-errors = 1032, 1062",
+                "replicate-ignore-table = dualshield.log_field", "replicate-ignore-table = dualshield.log", "replicate-ignore-table = dualshield.history"
+            }, File.ReadAllLines(dir + "/mysql/das.ini").Where(l => l != ""));
         }
     }
 }

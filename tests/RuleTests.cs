@@ -194,6 +194,62 @@ namespace DSAssist.Tests
             Assert.Equal(first.Concat(second), File.ReadAllBytes(file));
         }
 
+        /// <summary>A packet of the clone's transfer: size, packet size, position, length, total sent (64-bit), both hashes, data.</summary>
+        static byte[] ClonePacket(long fileSize, long position, byte[] data, bool corrupt = false)
+        {
+            var packet = new byte[64 + data.Length];
+            BitConverter.GetBytes(fileSize).CopyTo(packet, 0);
+            BitConverter.GetBytes(packet.Length).CopyTo(packet, 8);
+            BitConverter.GetBytes(position).CopyTo(packet, 12);
+            BitConverter.GetBytes(data.Length).CopyTo(packet, 20);
+            BitConverter.GetBytes(position + data.Length).CopyTo(packet, 24);
+            using (var md5 = MD5.Create())
+            {
+                md5.ComputeHash(packet, 0, 32).CopyTo(packet, 32);
+                md5.ComputeHash(data).CopyTo(packet, 48);
+            }
+            data.CopyTo(packet, 64);
+            if (corrupt) packet[64] ^= 0xff;
+            return packet;
+        }
+
+        static Tuple<int, long> CloneExchange(Socket socket, byte[] packet)
+        {
+            socket.Send(packet);
+            var reply = new byte[256];
+            socket.Receive(reply);
+            using (var md5 = MD5.Create())
+                Assert.Equal(md5.ComputeHash(reply, 0, 24), reply.Skip(24).Take(16).ToArray());
+            return Tuple.Create(BitConverter.ToInt32(reply, 20), BitConverter.ToInt64(reply, 12));
+        }
+
+        [Fact]
+        public void CloneTransferAsksAgainForBadPacketsAndVerifiesTheZipItGot()
+        {
+            var zip = new MemoryStream();
+            using (var package = new Ionic.Zip.ZipFile())
+            {
+                package.AddEntry("das.ini", "[mysqld]");
+                package.Save(zip);
+            }
+            var first = zip.ToArray().Take(50).ToArray();
+            var second = zip.ToArray().Skip(50).ToArray();
+            long size = first.Length + second.Length;
+            Assert.True(DataStore.startListen());
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                Node.WaitFor(() => { try { socket.Connect("127.0.0.1", 8098); return true; } catch (SocketException) { return false; } }, 10, "the listener");
+                Assert.Equal(401, CloneExchange(socket, ClonePacket(size, 0, first, corrupt: true)).Item1);
+                Assert.Equal(Tuple.Create(123, 0L), CloneExchange(socket, ClonePacket(size, 50, second)));
+                Assert.Equal(0, CloneExchange(socket, ClonePacket(size, 0, first)).Item1);
+                Assert.Equal(Tuple.Create(123, 50L), CloneExchange(socket, ClonePacket(size, 0, first)));
+                Assert.Equal(0, CloneExchange(socket, ClonePacket(size, 50, second)).Item1);
+            }
+            Assert.True(DataStore.listeningThread.Join(10000));
+            Assert.Equal(first.Concat(second), File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DSPackage.zip")));
+            Assert.Equal("Zip File Verified", DataStore.cloneStatus);
+        }
+
         [Fact]
         public void MySqlConfigGetsTheNodesReplicationSettingsInPlaceOfTheOldOnes()
         {

@@ -46,7 +46,7 @@ cat > "$DS"/mysql/bin/mysqld <<'SH'
 for a; do case "$a" in --defaults-file=*) ini=$(printf %s "${a#*=}" | tr '\\' '/');; esac; done
 sed -e '/relay-log-info-repository/d' -e '/master-info-repository/d' -e 's|\\\\|/|g' -e 's|\\|/|g' "$ini" > "${ini%.ini}.mariadb.ini"
 chmod +x "$(dirname "$0")/mariadb/mysqld"
-exec "$(dirname "$0")/mariadb/mysqld" --defaults-file="${ini%.ini}.mariadb.ini" --user=root
+exec "$(dirname "$0")/mariadb/mysqld" --defaults-file="${ini%.ini}.mariadb.ini" --user=root --log-error
 SH
 # MySQL's client tools, over TCP as on Windows; a Windows path given to them has backslashes.
 cat > "$DS"/mysql/bin/mysqldump.exe <<'SH'

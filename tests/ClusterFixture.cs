@@ -40,7 +40,7 @@ namespace DSAssist.Tests
             A.StartService();
             Node.WaitFor(() => (bool)Status()["ipquery"] || (int)Status()["serverCount"] == 2, 60, "the service to find its address");
             if ((bool)Status()["ipquery"])
-                A.Post("post/setIP", "{\"Address\":\"" + Status()["ipConflict"].Select(a => (string)a).First(a => !a.StartsWith("10.213.")) + "\"}");
+                A.Post("post/setIP", "{\"Address\":\"" + Status()["ipConflict"].Select(a => (string)a).First(a => !a.StartsWith("10.213.") && !a.StartsWith("10.214.")) + "\"}");
             Node.WaitFor(() => (int)Status()["serverCount"] == 2, 60, "the service to find both servers");
             LocalIp = (string)Status()["ip"];
         }

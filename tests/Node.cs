@@ -29,7 +29,7 @@ namespace DSAssist.Tests
             Bin = Dir + "/bin";
             if (netNsIndex > 0)
             {
-                // Each namespace hangs on one bridge, so that the nodes reach each other and this machine reaches them.
+                // Each namespace hangs on one bridge (not the one of stubs/node.sh, 10.214.0.0/24), so that the nodes reach each other and this machine reaches them.
                 NetNs = "dstest" + netNsIndex;
                 Address = "10.213.0." + (10 + netNsIndex);
                 Shell("ip link show br-dstest > /dev/null 2>&1 || { ip link add br-dstest type bridge && ip addr add 10.213.0.1/24 dev br-dstest && ip link set br-dstest up; }" +

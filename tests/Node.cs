@@ -148,7 +148,7 @@ namespace DSAssist.Tests
         {
             StopService();
             KillInstall();
-            if (NetNs != null) Shell("ip netns del " + NetNs + "; ip link del v-" + NetNs + " 2>/dev/null; true", false);
+            if (NetNs != null) Shell("ip netns del " + NetNs + "; ip link del v-" + NetNs + " 2>/dev/null; ip link del br-dstest 2>/dev/null; true", false);
         }
 
         static string Quote(string s) => "'" + s.Replace("'", "'\\''") + "'";

@@ -77,6 +77,7 @@ namespace Unosquare.Labs.EmbedIO
         {
             try
             {
+                foreach (var cors in modules.OfType<CorsModule>()) cors.Allow(context);
                 if (!modules.Any(m => m.Handle(this, context)))
                     context.Response.StatusCode = 404;
             }
@@ -198,7 +199,7 @@ namespace Unosquare.Labs.EmbedIO.Modules
         }
     }
 
-    /// <summary>Answers a CORS preflight (OPTIONS) that no earlier module answered.</summary>
+    /// <summary>Lets other origins read every reply, and answers a CORS preflight (OPTIONS) that no earlier module answered.</summary>
     public class CorsModule : WebModuleBase
     {
         private readonly string origins, headers, methods;
@@ -206,6 +207,11 @@ namespace Unosquare.Labs.EmbedIO.Modules
         public CorsModule(string origins, string headers, string methods)
         {
             this.origins = origins; this.headers = headers; this.methods = methods;
+        }
+
+        internal void Allow(HttpListenerContext context)
+        {
+            if (context.Request.HttpMethod != "OPTIONS") context.Response.AddHeader("Access-Control-Allow-Origin", origins);
         }
 
         public override bool Handle(WebServer server, HttpListenerContext context)

@@ -32,12 +32,7 @@ namespace DSAssist.Tests
                 // Each namespace hangs on one bridge (not the one of stubs/node.sh, 10.214.0.0/24), so that the nodes reach each other and this machine reaches them.
                 NetNs = "dstest" + netNsIndex;
                 Address = "10.213.0." + (10 + netNsIndex);
-                Shell("ip link show br-dstest > /dev/null 2>&1 || { ip link add br-dstest type bridge && ip addr add 10.213.0.1/24 dev br-dstest && ip link set br-dstest up; }" +
-                      " && { ip netns del " + NetNs + " 2>/dev/null; ip link del v-" + NetNs + " 2>/dev/null; true; } && ip netns add " + NetNs +
-                      " && ip link add v-" + NetNs + " type veth peer name n-" + NetNs + " && ip link set n-" + NetNs + " netns " + NetNs +
-                      " && ip link set v-" + NetNs + " master br-dstest && ip link set v-" + NetNs + " up" +
-                      " && ip netns exec " + NetNs + " sh -c 'ip addr add " + Address + "/24 dev n-" + NetNs +
-                      " && ip link set n-" + NetNs + " up && ip link set lo up'", false);
+                Shell("bash " + Repo + "/stubs/netns.sh " + NetNs + " br-dstest 10.213.0.1 " + Address, false);
             }
             else Address = "127.0.0.1";
             KillInstall();
@@ -77,9 +72,7 @@ namespace DSAssist.Tests
         }
 
         /// <summary>Lays out what a new Windows host has: its folders, hosts file and registry keys.</summary>
-        public void SetUpWindowsHost() =>
-            Shell("mkdir -p " + Dir + "/programfiles " + Dir + "/windows/System32/drivers/etc && echo '127.0.0.1 localhost' > " + Dir +
-                  "/windows/System32/drivers/etc/hosts && csharp " + Repo + "/stubs/windows/registry.csx", false);
+        public void SetUpWindowsHost() => Shell("bash " + Repo + "/stubs/windows/host.sh " + Dir, false);
 
         public string Sql(string sql) =>
             Shell("mariadb --socket=" + Install + "/mysql/mysql.sock -u root -N -B dualshield", input: sql);

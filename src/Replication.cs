@@ -391,7 +391,6 @@ namespace DSAssist
                 cpriv.Open();
                 MySqlCommand cmdPriv = new MySqlCommand("FLUSH TABLES WITH READ LOCK;", cpriv);
                 cmdPriv.ExecuteReader().Close();
-                cpriv.Close();
                 // Start Mysqldump process
                 DataStore.WriteLog("Starting dump");
                 ProcessStartInfo info = new ProcessStartInfo();
@@ -433,7 +432,6 @@ namespace DSAssist
                 DataStore.WriteLog("Dump complete");
 
                 // Unlock tables
-                cpriv.Open();
                 MySqlCommand cmdPrivRelease = new MySqlCommand("UNLOCK TABLES;", cpriv);
                 cmdPrivRelease.ExecuteReader().Close();
                 cpriv.Close();

@@ -39,6 +39,7 @@ namespace DSAssist.Tests
             Assert.Equal("Running", (string)status["status_db"]);
             Assert.Equal(256, (int)status["jvmms"]);
             Assert.EndsWith(".local", (string)status["fqdn"]);
+            Node.WaitFor(() => (bool)cluster.Status()["dualShieldFullyLoaded"], 10, "the server's ping to answer");
             Assert.Equal(new[] { cluster.LocalIp, cluster.B.Address }, status["serverIPList"].Select(s => (string)s));
             var cfg = File.ReadAllText(a.Bin + "/cfg.xml");
             Assert.Contains("<db_Username>dualshield</db_Username>", cfg);
@@ -214,7 +215,7 @@ namespace DSAssist.Tests
         public void ServicesStopAndStartThroughTheirRoutes()
         {
             Assert.Equal("\"Stopped\"", a.Post("post/stopDs", ""));
-            Node.WaitFor(() => (string)cluster.Status()["status"] == "Stopped", 10, "the status to show DualShield stopped");
+            Node.WaitFor(() => (string)cluster.Status()["status"] == "Stopped" && !(bool)cluster.Status()["dualShieldFullyLoaded"], 10, "the status to show DualShield stopped");
             Assert.Equal("\"Running\"", a.Post("post/startDs", ""));
             Assert.Equal("\"Stopped\"", a.Post("post/toggleDs", ""));
             Assert.Equal("\"Running\"", a.Post("post/toggleDs", ""));
@@ -229,7 +230,9 @@ namespace DSAssist.Tests
         [Fact]
         public void DebugReportDescribesTheNode()
         {
-            var report = JToken.Parse(a.Get("get/debugReport")).ToString();
+            string report = null;
+            // A test before may have restarted MySQL: the servers are then found again first.
+            Node.WaitFor(() => (report = JToken.Parse(a.Get("get/debugReport")).ToString()).Contains("No. Servers: 2"), 10, "the servers to be found");
             Assert.Contains("Database Name: dualshield", report);
             Assert.Contains("No. Servers: 2", report);
             Assert.Contains("Service Name: MySQL(Dual)", report);

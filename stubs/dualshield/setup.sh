@@ -36,17 +36,24 @@ lower_case_table_names=1
 binlog_format=ROW
 skip-name-resolve
 INI
-# The server's service program: keeps running until it is stopped; found as process "tomcat8".
+# The server's service program: keeps running until it is stopped; found as process "tomcat8". Beside it, ping.py
+# answers the server's ping over HTTPS, with a self-signed certificate.
 cp -n /bin/sleep "$DS"/tomcat/bin/tomcat8
-printf '#!/bin/sh\nchmod +x "$(dirname "$0")/tomcat8"\nexec "$(dirname "$0")/tomcat8" infinity\n' > "$DS"/tomcat/bin/tomcat8.exe
-# MySQL's service program: MariaDB (found as process "mysqld") on das.ini less the MySQL-only lines.
+cp "$(dirname "$0")"/ping.py "$DS"/tomcat/bin/
+[ -f "$DS"/tomcat/conf/ping.crt ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=${DS_FQDN:-ds.$(hostname).local}" \
+  -keyout "$DS"/tomcat/conf/ping.key -out "$DS"/tomcat/conf/ping.crt 2> /dev/null
+printf '#!/bin/sh\nchmod +x "$(dirname "$0")/tomcat8"\npython3 "$(dirname "$0")/ping.py" < /dev/null > /dev/null 2>&1 &\nexec "$(dirname "$0")/tomcat8" infinity\n' > "$DS"/tomcat/bin/tomcat8.exe
+# MySQL's service program: MariaDB (found as process "mysqld") on das.ini less the MySQL-only lines, on its socket
+# alone; MySQL's clients reach it through translator.py, which listens on das.ini's port.
 cp -n /usr/sbin/mariadbd "$DS"/mysql/bin/mariadb/mysqld
+cp "$(dirname "$0")"/translator.py "$DS"/mysql/bin/
 cat > "$DS"/mysql/bin/mysqld <<'SH'
 #!/bin/sh
 for a; do case "$a" in --defaults-file=*) ini=$(printf %s "${a#*=}" | tr '\\' '/');; esac; done
 sed -e '/relay-log-info-repository/d' -e '/master-info-repository/d' -e 's|\\\\|/|g' -e 's|\\|/|g' "$ini" > "${ini%.ini}.mariadb.ini"
 chmod +x "$(dirname "$0")/mariadb/mysqld"
-exec "$(dirname "$0")/mariadb/mysqld" --defaults-file="${ini%.ini}.mariadb.ini" --user=root --log-error
+python3 "$(dirname "$0")/translator.py" "${ini%.ini}.mariadb.ini" < /dev/null > /dev/null 2>&1 &
+exec "$(dirname "$0")/mariadb/mysqld" --defaults-file="${ini%.ini}.mariadb.ini" --user=root --log-error --skip-networking
 SH
 # MySQL's client tools, over TCP as on Windows; a Windows path given to them has backslashes.
 cat > "$DS"/mysql/bin/mysqldump.exe <<'SH'
@@ -62,7 +69,8 @@ chmod +x "$DS"/tomcat/bin/tomcat8.exe "$DS"/mysql/bin/mysqld "$DS"/mysql/bin/*.e
 # Mono runs a program named by a Windows path (\opt\dualshield\mysql\bin\mysqldump.exe) only when a file of
 # that very name lies in the working folder: the service's folder gets one for each MySQL tool.
 for tool in mysqldump.exe mysql.exe; do ln -sf "$DS/mysql/bin/$tool" "$BIN/$WIN\\mysql\\bin\\$tool"; done
-[ -d "$DS"/mysql/data/mysql ] || mariadb-install-db --datadir="$DS"/mysql/data --user=root --auth-root-authentication-method=socket > /dev/null
+# No test database and no anonymous users, as in MySQL 5.7 (the translator connects from localhost).
+[ -d "$DS"/mysql/data/mysql ] || mariadb-install-db --datadir="$DS"/mysql/data --user=root --auth-root-authentication-method=socket --skip-test-db > /dev/null
 
 # The registry values and services that the server's installer writes, and the services started.
 DS_WIN="$WIN" csharp -r:"$BIN"/System.ServiceProcess.dll "$(dirname "$0")"/services.csx

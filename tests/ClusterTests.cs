@@ -215,7 +215,8 @@ namespace DSAssist.Tests
         public void ServicesStopAndStartThroughTheirRoutes()
         {
             Assert.Equal("\"Stopped\"", a.Post("post/stopDs", ""));
-            Node.WaitFor(() => (string)cluster.Status()["status"] == "Stopped" && !(bool)cluster.Status()["dualShieldFullyLoaded"], 10, "the status to show DualShield stopped");
+            Node.WaitFor(() => { var status = cluster.Status(); return (string)status["status"] == "Stopped" && !(bool)status["dualShieldFullyLoaded"]; },
+                10, "the status to show DualShield stopped");
             Assert.Equal("\"Running\"", a.Post("post/startDs", ""));
             Assert.Equal("\"Stopped\"", a.Post("post/toggleDs", ""));
             Assert.Equal("\"Running\"", a.Post("post/toggleDs", ""));

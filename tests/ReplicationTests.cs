@@ -78,8 +78,13 @@ namespace DSAssist.Tests
         public void WaitForGoodChannels()
         {
             foreach (var node in new[] { One, Two })
-                Node.WaitFor(() => (int)Status(node)["serverCount"] == 2 && (int)Status(node)["errorCount"] == 0 &&
-                                   Channel(node).Contains("Slave_IO_Running: Yes") && Channel(node).Contains("Slave_SQL_Running: Yes"), 60, node.Address + "'s channel to run");
+                Node.WaitFor(() =>
+                {
+                    var status = Status(node);
+                    var channel = Channel(node);
+                    return (int)status["serverCount"] == 2 && (int)status["errorCount"] == 0 &&
+                           channel.Contains("Slave_IO_Running: Yes") && channel.Contains("Slave_SQL_Running: Yes");
+                }, 60, node.Address + "'s channel to run");
         }
 
         static string Channel(Node node) => node.Shell("mariadb --socket=" + node.Install + "/mysql/mysql.sock -u root -E -e 'SHOW ALL SLAVES STATUS'");
@@ -140,9 +145,9 @@ namespace DSAssist.Tests
 
             Assert.Equal("\"Rebuild started\"", two.Post("post/rebuildReplication", "{\"ServerIpForBackup\":\"" + cluster.One.Address + "\",\"ServerIpList\":[\"" +
                                                                                 cluster.One.Address + "\",\"" + two.Address + "\"]}"));
-            Node.WaitFor(() => ReplicationClusterFixture.Operation(two, "rebuildStatus").StartsWith("Finished") ||
-                               ReplicationClusterFixture.Operation(two, "rebuildStatus").StartsWith("Error"), 120, "the rebuild");
-            Assert.Equal("Finished replication rebuild operation", ReplicationClusterFixture.Operation(two, "rebuildStatus"));
+            string rebuild = null;
+            Node.WaitFor(() => (rebuild = ReplicationClusterFixture.Operation(two, "rebuildStatus")).StartsWith("Finished") || rebuild.StartsWith("Error"), 120, "the rebuild");
+            Assert.Equal("Finished replication rebuild operation", rebuild);
             Assert.Equal("das_db_server", two.Sql("SHOW TABLES LIKE 'das_db_server';").Trim());
             cluster.WaitForGoodChannels();
             cluster.Replicates(cluster.One, two, "rebuilt from one");

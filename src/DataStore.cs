@@ -239,7 +239,7 @@ namespace DSAssist
                     createShortcut();
                     //config file error, assume first run
                     //Use these Default Ignores when reading the file has failed.
-                    LocalMonitor.skipErrors = new MySQLError[1];
+                    LocalMonitor.skipErrors = new MySQLError[0];
                     LocalMonitor.read_Config = false;
                 }
             }

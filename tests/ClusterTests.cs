@@ -79,6 +79,10 @@ namespace DSAssist.Tests
             sink.BeginOutputReadLine();
             try
             {
+                // The service's first run: no cfg.xml, so no skip list saved yet.
+                a.StopService();
+                File.Delete(a.Bin + "/cfg.xml");
+                cluster.StartService();
                 a.Post("post/smtp", Smtp(true, "127.0.0.1", 2525, 0));
                 cluster.BreakReplication();
                 Node.WaitFor(() => { lock (mail) return mail.ToString().Contains("Database Errors Detected on " + cluster.LocalIp); }, 60, "the alert mail");

@@ -26,8 +26,6 @@ namespace DSAssist
                 return;
             }
 
-            lastAlert = DateTime.UtcNow;
-
             string subject = "DualShield Assistant - Database Errors Detected on ";
             string body = "";
 
@@ -51,7 +49,7 @@ namespace DSAssist
 
             try
             {
-                if (loopCounter > 0) sendEmail(subject, body);
+                if (loopCounter > 0 && sendEmail(subject, body)) lastAlert = DateTime.UtcNow;
             }
 
             catch (Exception e)
@@ -60,7 +58,7 @@ namespace DSAssist
             }
         }
 
-        public static void sendEmail(string subject, string body)
+        public static bool sendEmail(string subject, string body)
         {
             try
             {
@@ -70,10 +68,12 @@ namespace DSAssist
                 mailMsg.IsBodyHtml = false;
 
                 smtp.Send(mailMsg);
+                return true;
             }
             catch (Exception e)
             {
                 DataStore.WriteLog("Failed to Send Alert : " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
+                return false;
             }
 
         }

@@ -83,7 +83,7 @@ namespace DSAssist
                     while ((service_DualShield.Status.ToString()) != "Stopped")
                     {
                         System.Threading.Thread.Sleep(500);
-
+                        service_DualShield.Refresh();
                     }
                 }
             }
@@ -105,6 +105,7 @@ namespace DSAssist
                     while ((service_DualShield.Status.ToString()) != "Running")
                     {
                         Thread.Sleep(500);
+                        service_DualShield.Refresh();
                     }
                 }
             }
@@ -126,7 +127,7 @@ namespace DSAssist
                     while ((service_DualShield.Status.ToString()) != "Stopped")
                     {
                         System.Threading.Thread.Sleep(500);
-
+                        service_DualShield.Refresh();
                     }
                 }
                 else
@@ -135,6 +136,7 @@ namespace DSAssist
                     while ((service_DualShield.Status.ToString()) != "Running")
                     {
                         Thread.Sleep(500);
+                        service_DualShield.Refresh();
                     }
                 }
             }
@@ -156,7 +158,7 @@ namespace DSAssist
                     while ((service_MySQL.Status.ToString()) != "Stopped")
                     {
                         System.Threading.Thread.Sleep(500);
-
+                        service_MySQL.Refresh();
                     }
                 }
                 else
@@ -165,6 +167,7 @@ namespace DSAssist
                     while ((service_MySQL.Status.ToString()) != "Running")
                     {
                         Thread.Sleep(500);
+                        service_MySQL.Refresh();
                     }
                 }
             }
@@ -384,7 +387,7 @@ namespace DSAssist
                     if (service.ServiceName.ToLower().Contains("mysql"))
                     {
                         service_MySQL = service;
-                        string key_mysqlLoc = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\" + service_MySQL.DisplayName;
+                        string key_mysqlLoc = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\" + service_MySQL.ServiceName;
                         string val_mysqlLoc = "ImagePath";
                         path_MySQL = Registry.GetValue(key_mysqlLoc, val_mysqlLoc, null).ToString().Split('"')[1].Replace("\\mysqld.exe","");
                         DataStore.WriteLog("Found Custom MySQLPath : " + path_MySQL);
@@ -424,17 +427,15 @@ namespace DSAssist
             try
             {
                 string res = null;
-                string[] das5log = new string[8092];
+                List<string> das5log = new List<string>();
                 using (var fileStream = new FileStream(path_DualShield + "\\tomcat\\logs\\das5.log",
                     FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var streamReader = new StreamReader(fileStream))
                 {
                     string line;
-                    int i = 0;
                     while ((line = streamReader.ReadLine()) != null)
                     {
-                        das5log[i] = line;
-                        i++;
+                        das5log.Add(line);
                     }
                 }
                 foreach (var das5line in das5log)
@@ -581,6 +582,7 @@ namespace DSAssist
             isRunning = true;
             foreach (var server in servers)
             {
+                if (server == null) { continue; }
                 workerThreads[server.serverID - 1] = new Thread(new ThreadStart(
                     () => { checkServer(server, server.serverID - 1); }
                     ));
@@ -980,7 +982,7 @@ namespace DSAssist
             {
                 if (local.firstError != DateTime.MinValue)
                 {
-                    if ((DateTime.UtcNow - local.firstError).Minutes >= Alert.triggerAlert)
+                    if ((DateTime.UtcNow - local.firstError).TotalMinutes >= Alert.triggerAlert)
                     {
                         Alert.sendAlertEmail();
                     }
@@ -1038,6 +1040,7 @@ namespace DSAssist
                         }
                         catch (Exception ex)
                         {
+                            conn.Close();
                             DataStore.WriteLog("Error Auto-Resolving MySQL Error on " + server.ip + ": " + ex.Message + " :: " + ex.InnerException + " :: " + ex.StackTrace);
                             ch++;
                             continue;

@@ -64,6 +64,7 @@ namespace DSAssist
                     while (LocalMonitor.service_MySQL.Status.ToString().Equals("Stopped") == false)
                     {
                         System.Threading.Thread.Sleep(100);
+                        LocalMonitor.service_MySQL.Refresh();
                     }
                 }
                 else
@@ -127,6 +128,7 @@ namespace DSAssist
                 while (LocalMonitor.service_MySQL.Status.ToString().Equals("Running") == false)
                 {
                     System.Threading.Thread.Sleep(100);
+                    LocalMonitor.service_MySQL.Refresh();
                 }
                 
                 DataStore.clusterDestructionStatus = "Starting DualShield Service";
@@ -169,7 +171,9 @@ namespace DSAssist
                         !line.ToLower().Contains("log-bin") &&
                         !line.ToLower().Contains("binlog-do-db") &&
                         !line.ToLower().Contains("relay-log-info-repository") &&
-                        !line.ToLower().Contains("master-info-repository"))
+                        !line.ToLower().Contains("master-info-repository") &&
+                        !line.ToLower().Contains("slave-skip-errors") &&
+                        !line.ToLower().Contains("replicate-ignore-table"))
                     {
                         temp += line + "\n";
                     }
@@ -214,8 +218,9 @@ namespace DSAssist
                 MySqlCommand cmd1 = new MySqlCommand("DELETE FROM user WHERE user='dsrobot';FLUSH PRIVILEGES;", c1);
                 cmd1.ExecuteReader().Close();
                 
-                cmd1 = new MySqlCommand("GRANT ALL PRIVILEGES ON *.* TO 'dsrobot'@'%' IDENTIFIED BY 'changeit';FLUSH PRIVILEGES;", c1);
+                cmd1 = new MySqlCommand("GRANT REPLICATION SLAVE ON *.* TO 'dsrobot'@'%' IDENTIFIED BY 'changeit';FLUSH PRIVILEGES;", c1);
                 cmd1.ExecuteReader().Close();
+                c1.Close();
 
                 bool stopResetSuccess = true;
                 try
@@ -241,6 +246,7 @@ namespace DSAssist
                 while (LocalMonitor.service_MySQL.Status.ToString().Equals("Stopped") == false)
                 {
                     Thread.Sleep(100);
+                    LocalMonitor.service_MySQL.Refresh();
                 }
                 
                 LocalMonitor.service_MySQL.Start();
@@ -249,6 +255,7 @@ namespace DSAssist
                 while (LocalMonitor.service_MySQL.Status.ToString().Equals("Running") == false )
                 {
                     Thread.Sleep(100);
+                    LocalMonitor.service_MySQL.Refresh();
                 }
                 if(!stopResetSuccess)
                 {
@@ -274,6 +281,7 @@ namespace DSAssist
                     while (LocalMonitor.service_MySQL.Status.ToString().Equals("Stopped") == false)
                     {
                         Thread.Sleep(100);
+                        LocalMonitor.service_MySQL.Refresh();
                     }
                 
                     LocalMonitor.service_MySQL.Start();
@@ -282,6 +290,7 @@ namespace DSAssist
                     while (LocalMonitor.service_MySQL.Status.ToString().Equals("Running") == false )
                     {
                         Thread.Sleep(100);
+                        LocalMonitor.service_MySQL.Refresh();
                     }
                 }
 
@@ -315,6 +324,7 @@ namespace DSAssist
                     }
                 }
                 dataReader.Close();
+                c.Close();
             }
             catch (Exception e)
             {
@@ -342,10 +352,11 @@ namespace DSAssist
                 }
             }
 
+            MySqlConnection c = null;
             try
             {
                 String conStr = "server=127.0.0.1;database=mysql;uid='" + LocalMonitor.db_Username.Replace("'", "''") + "';pwd='" + LocalMonitor.db_Password.Replace("'", "''") + "';";
-                MySqlConnection c = new MySqlConnection(conStr);
+                c = new MySqlConnection(conStr);
                 c.Open();
                 MySqlDataReader dataReader;
                 foreach(ReplicationConfigResult replicationNode in replicationNodes)
@@ -361,6 +372,7 @@ namespace DSAssist
                 MySqlCommand cmd1 = new MySqlCommand("start slave;", c);
                 dataReader = cmd1.ExecuteReader();
                 dataReader.Close();
+                c.Close();
 
                 LocalMonitor.isRunning = false;
                 System.Threading.Thread.Sleep(500);
@@ -370,6 +382,7 @@ namespace DSAssist
             }
             catch (Exception e)
             {
+                c?.Close();
                 result.error = e.Message;
                 result.result = false;
                 result.ip = LocalMonitor.local.ip;
@@ -382,12 +395,13 @@ namespace DSAssist
         }
         public static void CreateDatabaseBackupForRebuild(string serverIpRequiringRebuild)
         {
+            MySqlConnection cpriv = null;
             try
             {
                 DataStore.WriteLog("Starting backup process for replication repair");
                 // Lock tables
                 string conStr = "server=127.0.0.1;database=mysql;uid='" + LocalMonitor.db_Username.Replace("'", "''") + "';pwd='" + LocalMonitor.db_Password.Replace("'", "''") + "';";
-                MySqlConnection cpriv = new MySqlConnection(conStr);
+                cpriv = new MySqlConnection(conStr);
                 cpriv.Open();
                 MySqlCommand cmdPriv = new MySqlCommand("FLUSH TABLES WITH READ LOCK;", cpriv);
                 cmdPriv.ExecuteReader().Close();
@@ -446,6 +460,12 @@ namespace DSAssist
             }
             catch (Exception e)
             {
+                // Tables left locked by an error are unlocked on the session that locked them.
+                if (cpriv?.State == ConnectionState.Open)
+                {
+                    new MySqlCommand("UNLOCK TABLES;", cpriv).ExecuteReader().Close();
+                    cpriv.Close();
+                }
                 DataStore.WriteLog("Error occured whilst creating backup for replication rebuild: " + e.Message + " :: " + e.InnerException + " :: " + e.StackTrace);
             }
         }
@@ -952,6 +972,7 @@ namespace DSAssist
                         }
                     }
                     resultForRepair.Close();
+                    connectionForRepair.Close();
                 }
                 DataStore.repairStatus = "All information gathered";
                 DataStore.WriteLog(DataStore.repairStatus);

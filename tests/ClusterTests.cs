@@ -233,6 +233,21 @@ namespace DSAssist.Tests
         }
 
         [Fact]
+        public void RebuildBackupThatFailsLeavesTheDatabaseWritable()
+        {
+            var dump = a.Install + "/mysql/bin/mysqldump.exe";
+            var tool = File.ReadAllText(dump);
+            File.WriteAllText(dump, "#!/bin/sh\nexit 2\n");
+            try
+            {
+                a.Post("post/backupDbForRebuild", Ip);
+                Node.WaitFor(() => a.Log.Contains("Error occured whilst creating backup for replication rebuild"), 30, "the backup to fail");
+            }
+            finally { File.WriteAllText(dump, tool); }
+            a.Sql("SET SESSION lock_wait_timeout = 5; INSERT INTO users (id, name) VALUES (999, 'after a failed dump');");
+        }
+
+        [Fact]
         public void DebugReportDescribesTheNode()
         {
             string report = null;

@@ -116,6 +116,7 @@ namespace DSAssist.Tests
             Assert.All(cluster.Configured, r => Assert.StartsWith(Environment.MachineName, (string)r["log"]));
             Assert.All(cluster.Joined, r => Assert.True((bool)r["result"]));
             Assert.Contains("auto-increment-offset = 2", File.ReadAllText(cluster.Two.Install + "/mysql/das.ini"));
+            Assert.Equal("GRANT REPLICATION SLAVE ON *.* TO `dsrobot`@`%`", cluster.One.Sql("SHOW GRANTS FOR 'dsrobot'@'%';").Split(new[] { " IDENTIFIED" }, StringSplitOptions.None)[0].Trim());
             cluster.WaitForGoodChannels();
             Assert.Equal(new[] { cluster.One.Address, cluster.Two.Address }, JArray.Parse(cluster.Two.Get("get/replicationSettings")).ToObject<string[]>());
             cluster.Replicates(cluster.One, cluster.Two, "set up on one");

@@ -134,6 +134,28 @@ namespace DSAssist.Tests
         }
 
         [Fact]
+        public void AlertMailGoesOutOnceTheErrorsHaveLastedTheTrigger()
+        {
+            Alert.isEnabled = true;
+            Alert.configSMTP("mailer", "secret", "127.0.0.1", 1);
+            Alert.triggerAlert = 90;
+            Alert.lastAlert = DateTime.MinValue;
+            LocalMonitor.servers = new[] { Server("10.0.0.1", "Error") };
+            LocalMonitor.checkReplicationStatus();
+            var log = AppDomain.CurrentDomain.BaseDirectory + "log.txt";
+            Func<int> attempts = () => File.Exists(log) ? File.ReadAllText(log).Split(new[] { "Failed to Send Alert" }, StringSplitOptions.None).Length : 0;
+            var before = attempts();
+
+            LocalMonitor.local.firstError = DateTime.UtcNow.AddMinutes(-80);
+            LocalMonitor.generateAlerts();
+            Assert.Equal(before, attempts());
+            LocalMonitor.local.firstError = DateTime.UtcNow.AddMinutes(-91);
+            LocalMonitor.generateAlerts();
+            Assert.True(attempts() > before, "no alert mail was tried");
+            Alert.isEnabled = false;
+        }
+
+        [Fact]
         public void SmtpUsesSslOnlyOnPort587()
         {
             Alert.configSMTP("mailer", "secret", "smtp.test.local", 587);

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net.Http;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DSAssist.Tests
@@ -22,6 +23,21 @@ namespace DSAssist.Tests
 
                 node.StopService();
                 Assert.Contains("DS Monitor Service Stopped", node.Log);
+            }
+        }
+
+        [Fact]
+        public void MySqlServiceOfAnotherNameIsFoundByItsServiceName()
+        {
+            using (var node = new Node("custommysql"))
+            {
+                node.SetUp();
+                // The database service as another installer leaves it: named MySQL57, shown as "MySQL 5.7".
+                var services = node.Dir + "/registry/LocalMachine/system/currentcontrolset/services/";
+                node.Shell("mv '" + services + "mysql(dual)' " + services + "mysql57 && sed -i 's/>MySQL(Dual)</>MySQL 5.7</' " + services + "mysql57/values.xml", false);
+                node.StartService();
+                Node.WaitFor(() => node.Log.Contains("Found Custom MySQL Installation : mysql57"), 30, "the service to find MySQL");
+                Node.WaitFor(() => (string)JObject.Parse(node.Get("get/status"))["status_db"] == "Running", 30, "MySQL's status");
             }
         }
 

@@ -130,13 +130,14 @@ namespace DSAssist
                 processStartInfo.RedirectStandardError = true;
                 using (var process = Process.Start(processStartInfo))
                 {
-                    process.WaitForExit();
-
+                    // Both pipes are read while the dump runs, so a full pipe cannot stall it.
+                    var stdErrorRead = process.StandardError.ReadToEndAsync();
                     var output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
                     if (!string.IsNullOrWhiteSpace(output))
                         DataStore.WriteLog("StdOut from backup: " + output);
 
-                    var stdError = process.StandardError.ReadToEnd();
+                    var stdError = stdErrorRead.Result;
                     if (!string.IsNullOrWhiteSpace(stdError))
                         DataStore.WriteLog("StdError from backup: " + stdError);
                 }

@@ -47,9 +47,8 @@ namespace DSAssist
 
         protected override void OnStop()
         {
-            // If OnStart failed before the timer was created, timer is null here and this line
-            // throws.
-            timer.Enabled = false;
+            // If OnStart failed before the timer was created, timer is null here.
+            if (timer != null) timer.Enabled = false;
             DataStore.WriteLog("DS Monitor Service Stopped");
             LocalMonitor.isRunning = false;
         }

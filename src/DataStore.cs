@@ -162,7 +162,8 @@ namespace DSAssist
                     var settings = xDoc.Root;
                     // Read access credentials of MySQL DB
                     LocalMonitor.db_Username = settings.Element("db_Username").Value;
-                    LocalMonitor.db_Password = DecryptRijndael(settings.Element("db_Password").Value, salt);
+                    // SaveAll leaves out a blank password.
+                    LocalMonitor.db_Password = settings.Element("db_Password") == null ? "" : DecryptRijndael(settings.Element("db_Password").Value, salt);
                     // Read Connection timeout, if set to 0 or cannot parse (3 seconds minimum)
                     int connectionTimeout;
                     int.TryParse(settings.Element("ConnectionTimeout").Value, out connectionTimeout);
@@ -395,6 +396,7 @@ namespace DSAssist
                     while (!LocalMonitor.service_DualShield.Status.ToString().Equals("Stopped"))
                     {
                         System.Threading.Thread.Sleep(100);
+                        LocalMonitor.service_DualShield.Refresh();
                     }
                 }
                 // Refresh MySQL Service
@@ -407,6 +409,7 @@ namespace DSAssist
                     while (!LocalMonitor.service_MySQL.Status.ToString().Equals("Stopped"))
                     {
                         System.Threading.Thread.Sleep(100);
+                        LocalMonitor.service_MySQL.Refresh();
                     }
                 }
 
@@ -438,7 +441,7 @@ namespace DSAssist
                                 var folderName = directory.Substring(separatorIndex == -1 ? 0 : separatorIndex + 1);
                                 foreach (ZipEntry file in zip.Entries)
                                 {
-                                    if (file.FileName.ToLower().Split('\\').First().Contains(folderName.ToLower()))
+                                    if (file.FileName.ToLower().Split('/').First().Equals(folderName.ToLower()))
                                     {
                                         excludedEntries.Add(file);
                                     }
@@ -537,6 +540,7 @@ namespace DSAssist
                 while (!LocalMonitor.service_MySQL.Status.ToString().Equals("Running"))
                 {
                     System.Threading.Thread.Sleep(100);
+                    LocalMonitor.service_MySQL.Refresh();
                 }
                 WriteLog("Zipped DualShield");
                 cloneStatus = "Finished Zipping DualShield";
@@ -593,6 +597,8 @@ namespace DSAssist
                     if (tmp >= 5000)
                     {
                         cloneStatus = "ERROR: Timed out connecting to " + ip;
+                        clientSock.Close();
+                        sending = false;
                         return false;
                     }
                 }
@@ -743,6 +749,7 @@ namespace DSAssist
                 return false;
             }
             // Send complete without errors
+            clientSock.Close();
             cloneStatus = "Finished Sending DualShield";
             sending = false;
             return true;
@@ -775,7 +782,7 @@ namespace DSAssist
                 WriteLog("Clone: Start Receive ");
                 byte[] buffer = new byte[10485760];
                 byte[] sentbuffer = new byte[256];
-                clientSock.Receive(buffer); // Recieve first packet and signal
+                ReceivePacket(clientSock, buffer); // Recieve first packet and signal
                 transferSize = BitConverter.ToInt64(buffer, 0);
                 // Header Layout for Receive Packet
                 // 0-7    : File size (long)
@@ -908,7 +915,7 @@ namespace DSAssist
                     try
                     {
                         clientSock.ReceiveTimeout = 10000;
-                        clientSock.Receive(buffer);//Attempt to receive next packet, with a 10 second hold
+                        ReceivePacket(clientSock, buffer);//Attempt to receive next packet, with a 10 second hold
                     }
                     catch (Exception)
                     {
@@ -961,6 +968,20 @@ namespace DSAssist
                 cloneStatus = "Zip File Verified";
             }
             listeningForFile = false; 
+        }
+
+        // A packet can reach the socket in several parts: reads on until the whole packet, its size at
+        // bytes 8-11 of its header, is in the buffer, or the sender stops.
+        private static void ReceivePacket(Socket socket, byte[] buffer)
+        {
+            int received = socket.Receive(buffer);
+            int size;
+            while (received > 0 && received < (size = received < 12 ? 12 : Math.Min(BitConverter.ToInt32(buffer, 8), buffer.Length)))
+            {
+                int more = socket.Receive(buffer, received, size - received, SocketFlags.None);
+                if (more == 0) break;
+                received += more;
+            }
         }
 
         public static bool startListen()
@@ -1313,7 +1334,7 @@ namespace DSAssist
                 //Put dualshield url entry into host files
                 string hostFilePath = Environment.GetEnvironmentVariable("systemroot") + "\\System32\\drivers\\etc\\hosts";
                 string[] lines = File.ReadAllLines(hostFilePath);
-                File.Copy(hostFilePath, hostFilePath + ".backup");
+                File.Copy(hostFilePath, hostFilePath + ".backup", true);
                 File.Delete(hostFilePath);
                 StreamWriter hostWrite = new StreamWriter(File.Create(hostFilePath));
                 foreach (string line in lines)
@@ -1348,11 +1369,13 @@ namespace DSAssist
                     }
                 }
             }
-            LocalMonitor.service_MySQL.Start();
+            // MySQL runs already when a clone is deployed again.
+            if (LocalMonitor.service_MySQL.Status != ServiceControllerStatus.Running) LocalMonitor.service_MySQL.Start();
             WriteLog("Starting MySQL after completion of cloning process");
             while (!LocalMonitor.service_MySQL.Status.ToString().Equals("Running"))
             {
                 System.Threading.Thread.Sleep(100);
+                LocalMonitor.service_MySQL.Refresh();
             }
             deploying = false;
             return true;
@@ -1488,7 +1511,7 @@ namespace DSAssist
         public static bool sendFile(string ip, string filePath, string fileName)
         {
             sendingOtherFile = true;
-            int fileSize = 0;
+            long fileSize = 0;
             int dataLength = 0;
             int pktSize = 0;
             int bytesRead = 0;
@@ -1513,6 +1536,8 @@ namespace DSAssist
                     if (tmp >= 5000)
                     {
                         sendOtherFileStatus = "ERROR: Timed out connecting to " + ip;
+                        otherClientSock.Close();
+                        sendingOtherFile = false;
                         return false;
                     }
                 }
@@ -1521,45 +1546,45 @@ namespace DSAssist
                 byte[] buffer = new byte[pktSize];
                 byte[] rbuffer = new byte[256];
                 string filepath = filePath + fileName;
-                fileSize = (int)new System.IO.FileInfo(filepath).Length;
+                fileSize = new System.IO.FileInfo(filepath).Length;
                 WriteLog("File Send: Loaded " + filepath + " - File size(bytes): " + fileSize);
-                dataLength = buffer.Length - 52;//packet size minus header file size;
+                dataLength = buffer.Length - 64;//packet size minus header file size;
                 MD5 md5 = MD5.Create();
                 StringComparer comp = StringComparer.OrdinalIgnoreCase;  //Header hash comparer
                 int counter = 1;//Progress counter
                 int noConnectionCounter = 0;//No connection counter
                 using (BinaryReader reader = new BinaryReader(new FileStream(filepath, FileMode.Open)))
                 {
-                    int totalSent = 0;
-                    int progress = 0;
+                    long totalSent = 0;
+                    long progress = 0;
                     reader.BaseStream.Seek((long)progress, SeekOrigin.Begin);
-                    while ((bytesRead = reader.Read(buffer, 52, dataLength)) > 0)//dataLength, inner data payload max length
+                    while ((bytesRead = reader.Read(buffer, 64, dataLength)) > 0)//dataLength, inner data payload max length
                     {
 
                         totalSent += bytesRead;
                         BitConverter.GetBytes(fileSize).CopyTo(buffer, 0);
-                        BitConverter.GetBytes(pktSize).CopyTo(buffer, 4);
-                        BitConverter.GetBytes(progress).CopyTo(buffer, 8);
-                        BitConverter.GetBytes(bytesRead).CopyTo(buffer, 12);
-                        BitConverter.GetBytes(totalSent).CopyTo(buffer, 16);
-                        byte[] firstHashEighty = md5.ComputeHash(buffer, 0, 20);
-                        byte[] secondHash = md5.ComputeHash(buffer, 52, bytesRead);
-                        firstHashEighty.CopyTo(buffer, 20);
-                        secondHash.CopyTo(buffer, 36);
+                        BitConverter.GetBytes(pktSize).CopyTo(buffer, 8);
+                        BitConverter.GetBytes(progress).CopyTo(buffer, 12);
+                        BitConverter.GetBytes(bytesRead).CopyTo(buffer, 20);
+                        BitConverter.GetBytes(totalSent).CopyTo(buffer, 24);
+                        byte[] firstHashEighty = md5.ComputeHash(buffer, 0, 32);
+                        byte[] secondHash = md5.ComputeHash(buffer, 64, bytesRead);
+                        firstHashEighty.CopyTo(buffer, 32);
+                        secondHash.CopyTo(buffer, 48);
                         otherClientSock.Send(buffer);//Send Packet
                         try
                         {
                             otherClientSock.ReceiveTimeout = 5000;
                             otherClientSock.Receive(rbuffer);//Receive Packet (256b)
                             byte[] hashEighty = new byte[16];
-                            Array.Copy(rbuffer,16,hashEighty, 0, 16);
-                            var computedHash = md5.ComputeHash(rbuffer, 0, 16);
+                            Array.Copy(rbuffer,24,hashEighty, 0, 16);
+                            var computedHash = md5.ComputeHash(rbuffer, 0, 24);
                             var clientPacket = BitConverter.ToString(hashEighty);
                             var serverCalculated = BitConverter.ToString(computedHash);
-                            var expectedPos = BitConverter.ToInt32(rbuffer, 0);
-                            var pktsizeR = BitConverter.ToInt32(rbuffer, 4);
-                            var rbytesRead = BitConverter.ToInt32(rbuffer, 8);
-                            var error = BitConverter.ToInt32(rbuffer, 12); // 123 to Resend, 401 Packet has become corrupt
+                            var expectedPos = BitConverter.ToInt64(rbuffer, 0);
+                            var pktsizeR = BitConverter.ToInt32(rbuffer, 8);
+                            var rbytesRead = BitConverter.ToInt64(rbuffer, 12);
+                            var error = BitConverter.ToInt32(rbuffer, 20); // 123 to Resend, 401 Packet has become corrupt
 
                             if (!(comp.Compare(clientPacket, serverCalculated) == 0))//Detected Corrupted Packet
                                                                                       //response for packet with mismatched checksum
@@ -1569,7 +1594,7 @@ namespace DSAssist
                                     pktSize -= pktSize / 5;
                                 }
                                 buffer = new byte[pktSize];
-                                dataLength = buffer.Length - 52;
+                                dataLength = buffer.Length - 64;
                                 totalSent -= bytesRead;
                             }
                             else if (error == 123) // Packet came through misordered, request resend.
@@ -1585,7 +1610,7 @@ namespace DSAssist
                                     pktSize -= pktSize / 5;
                                 }
                                 buffer = new byte[pktSize];
-                                dataLength = buffer.Length - 52;
+                                dataLength = buffer.Length - 64;
                                 totalSent -= bytesRead;
                             }
                             else
@@ -1596,7 +1621,7 @@ namespace DSAssist
                                     //increment packet size if below size.
                                     if (pktSize + pktSize / 10 < 1024 * 1024 * 2) { pktSize += pktSize / 10; }
                                     buffer = new byte[pktSize];
-                                    dataLength = buffer.Length - 52;
+                                    dataLength = buffer.Length - 64;
                                     progress = totalSent;
                                     counter += 1;
                                 }
@@ -1643,6 +1668,7 @@ namespace DSAssist
                 return false;
             }
             // Send complete without errors
+            otherClientSock.Close();
             sendOtherFileStatus = "Finished Sending "+fileName;
             sendingOtherFile = false;
             return true;
@@ -1652,7 +1678,7 @@ namespace DSAssist
         {
             listeningForOtherFile = true;
             //Variables to keep track of data integrity on packet.
-            int transferSize = 0;
+            long transferSize = 0;
             int pktSize = 0;
             int dataLength = 0;
             try
@@ -1675,8 +1701,8 @@ namespace DSAssist
                 WriteLog("Clone: Start Receive ");
                 byte[] buffer = new byte[10485760];
                 byte[] sentbuffer = new byte[256];
-                otherClientSock.Receive(buffer);//Recieve first packet and signal
-                transferSize = BitConverter.ToInt32(buffer, 0);
+                ReceivePacket(otherClientSock, buffer);//Recieve first packet and signal
+                transferSize = BitConverter.ToInt64(buffer, 0);
                 //Set recieve hashes and comparer
                 byte[] hashEighty = new byte[16];
                 byte[] ClienthashOne = new byte[16];
@@ -1690,23 +1716,23 @@ namespace DSAssist
                 StringComparer comp = StringComparer.OrdinalIgnoreCase;  //Header hash comparer
 
 
-                int pktProgress = 0;
-                int bufferRPos = 0;
+                long pktProgress = 0;
+                long bufferRPos = 0;
                 int counter = 1;
-                int pkt_Expect = 1;
+                long pkt_Expect = 1;
                 bool badChksum = false;
                 int recAttempts = 0;
                 while (pktProgress < transferSize)
                 {
-                    pktSize = BitConverter.ToInt32(buffer, 4);
-                    pkt_Expect = BitConverter.ToInt32(buffer, 8);
-                    dataLength = BitConverter.ToInt32(buffer, 12);
-                    bufferRPos = BitConverter.ToInt32(buffer, 16);
-                    Array.Copy(buffer, 20, ClienthashOne, 0, 16); // Extract packet header hash 
-                    Array.Copy(buffer, 36, serverHashOne, 0, 16); // Extract packet data hash
+                    pktSize = BitConverter.ToInt32(buffer, 8);
+                    pkt_Expect = BitConverter.ToInt64(buffer, 12);
+                    dataLength = BitConverter.ToInt32(buffer, 20);
+                    bufferRPos = BitConverter.ToInt64(buffer, 24);
+                    Array.Copy(buffer, 32, ClienthashOne, 0, 16); // Extract packet header hash 
+                    Array.Copy(buffer, 48, serverHashOne, 0, 16); // Extract packet data hash
 
                     // Sanity checks
-                    if (pktSize < 0 || dataLength < 0 || pktSize > 10485760 || dataLength > 10485708)
+                    if (pktSize < 0 || dataLength < 0 || pktSize > 10485760 || dataLength > 10485696)
                     {
                         badChksum = true;
                     }
@@ -1716,8 +1742,8 @@ namespace DSAssist
                     //Calculate reciept hash and verify packet through header chksum and data chksum
                     if (!badChksum)
                     {
-                        serverHashTwo = md5.ComputeHash(buffer, 0, 20);//Computed Header Hash
-                        var computedBufferHash = md5.ComputeHash(buffer, 52, dataLength); // from 52 to end of payload
+                        serverHashTwo = md5.ComputeHash(buffer, 0, 32);//Computed Header Hash
+                        var computedBufferHash = md5.ComputeHash(buffer, 64, dataLength); // from 64 to end of payload
                         rHeaderHashOne = BitConverter.ToString(ClienthashOne);
                         rHeaderHashTwo = BitConverter.ToString(serverHashTwo);
                         serverHashOne_String = BitConverter.ToString(serverHashOne);
@@ -1729,8 +1755,8 @@ namespace DSAssist
                     {
                         //Send response (256 bytes) - 'Please Send this transfer again' response
                         sentbuffer = new byte[256];
-                        BitConverter.GetBytes(401).CopyTo(sentbuffer, 12); // 401 Send to resend
-                        md5.ComputeHash(sentbuffer, 0, 16).CopyTo(sentbuffer, 16);
+                        BitConverter.GetBytes(401).CopyTo(sentbuffer, 20); // 401 Send to resend
+                        md5.ComputeHash(sentbuffer, 0, 24).CopyTo(sentbuffer, 24);
                         otherClientSock.Send(sentbuffer);
                         badChksum = false;
                     }
@@ -1738,16 +1764,16 @@ namespace DSAssist
                     {
                         if (pkt_Expect + dataLength == bufferRPos && pktProgress + dataLength == bufferRPos)//Packet integrity verified
                         {
-                            transferSize = BitConverter.ToInt32(buffer, 0);//0-3 : Filesize
-                            otherBWrite.Write(buffer, 52, dataLength);
+                            transferSize = BitConverter.ToInt64(buffer, 0);//0-7 : Filesize
+                            otherBWrite.Write(buffer, 64, dataLength);
                             pktProgress += dataLength;
                             counter += 1;
                             sentbuffer = new byte[256];
                             BitConverter.GetBytes(pkt_Expect).CopyTo(sentbuffer, 0);
-                            BitConverter.GetBytes(dataLength).CopyTo(sentbuffer, 4);
-                            BitConverter.GetBytes(bufferRPos).CopyTo(sentbuffer, 8);
-                            BitConverter.GetBytes(0).CopyTo(sentbuffer, 12);
-                            md5.ComputeHash(sentbuffer, 0, 16).CopyTo(sentbuffer, 16);
+                            BitConverter.GetBytes(dataLength).CopyTo(sentbuffer, 8);
+                            BitConverter.GetBytes(bufferRPos).CopyTo(sentbuffer, 12);
+                            BitConverter.GetBytes(0).CopyTo(sentbuffer, 20);
+                            md5.ComputeHash(sentbuffer, 0, 24).CopyTo(sentbuffer, 24);
                             otherClientSock.Send(sentbuffer);
                             if (pktProgress >= transferSize) break;
                         }
@@ -1755,9 +1781,9 @@ namespace DSAssist
                         {
                             //Misordered Packet request resend
                             sentbuffer = new byte[256];
-                            BitConverter.GetBytes(pktProgress).CopyTo(sentbuffer, 8);
-                            BitConverter.GetBytes(123).CopyTo(sentbuffer, 12);
-                            md5.ComputeHash(sentbuffer, 0, 16).CopyTo(sentbuffer, 16);
+                            BitConverter.GetBytes(pktProgress).CopyTo(sentbuffer, 12);
+                            BitConverter.GetBytes(123).CopyTo(sentbuffer, 20);
+                            md5.ComputeHash(sentbuffer, 0, 24).CopyTo(sentbuffer, 24);
                             otherClientSock.Send(sentbuffer);
                         }
                     }
@@ -1765,16 +1791,16 @@ namespace DSAssist
                     {
                         //response for packet with mismatched checksum
                         sentbuffer = new byte[256];
-                        BitConverter.GetBytes(pktProgress).CopyTo(sentbuffer, 8);
-                        BitConverter.GetBytes(401).CopyTo(sentbuffer, 12);
-                        md5.ComputeHash(sentbuffer, 0, 16).CopyTo(sentbuffer, 16);
+                        BitConverter.GetBytes(pktProgress).CopyTo(sentbuffer, 12);
+                        BitConverter.GetBytes(401).CopyTo(sentbuffer, 20);
+                        md5.ComputeHash(sentbuffer, 0, 24).CopyTo(sentbuffer, 24);
                         otherClientSock.Send(sentbuffer);
                     }
 
                     try
                     {
                         otherClientSock.ReceiveTimeout = 10000;
-                        otherClientSock.Receive(buffer);//Attempt to receive next packet, with a 10 second hold
+                        ReceivePacket(otherClientSock, buffer);//Attempt to receive next packet, with a 10 second hold
                     }
                     catch (Exception)
                     {

@@ -30,8 +30,13 @@ namespace DSAssist
             {
                 // Single cannot throw here because Any just confirmed a match.
                 var sc = controllers.Single(s => s.ServiceName == ServiceName);
-                // Stop throws if the service is not running, aborting the install.
-                sc.Stop();
+                // Stop throws if the service is not running, so only a running one is stopped, and
+                // waited on until it has stopped.
+                if (sc.Status != ServiceControllerStatus.Stopped)
+                {
+                    sc.Stop();
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                }
 
                 var rollbackInstaller = new ServiceInstaller
                 {
@@ -42,6 +47,7 @@ namespace DSAssist
                 // state.
                 rollbackInstaller.Uninstall(null);
             }
+            foreach (var controller in controllers) controller.Dispose();
 
             base.Install(stateSaver);
         }

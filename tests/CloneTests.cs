@@ -31,6 +31,8 @@ namespace DSAssist.Tests
                 var fqdn = (string)JObject.Parse(source.Get("get/status"))["fqdn"];
                 Directory.CreateDirectory(source.Install + "/DatabaseBackups");
                 File.WriteAllText(source.Install + "/DatabaseBackups/DualShield_old.sql", "--");
+                // Only the backup folder is left out, not another file that bears its name.
+                File.WriteAllText(source.Install + "/tomcat/conf/DatabaseBackups.txt", "kept");
                 target.SetUpWindowsHost();
                 target.StartService();
 
@@ -52,6 +54,7 @@ namespace DSAssist.Tests
                 target.Post("post/unpackClone", "{\"custom\":true,\"customPath\":\"" + Body(newPath) + "\"}");
                 Node.WaitFor(() => (string)Operations(target)["cloneStatus"] == "Unpacked DualShield", 60, "the unpacking");
                 Assert.False(Directory.Exists(newPath + "/DatabaseBackups"));
+                Assert.True(File.Exists(newPath + "/tomcat/conf/DatabaseBackups.txt"));
                 Assert.False(File.Exists(newPath + "/mysql/data/clonesource.000001"));
                 Assert.False(File.Exists(newPath + "/mysql/data/clonesource.index"));
                 Assert.True(File.Exists(newPath + "/mysql/data/ibdata1"));
@@ -61,9 +64,14 @@ namespace DSAssist.Tests
                                                  "\",\"newPath\":\"" + Body(newPath) + "\"}");
                 Assert.Contains("datadir=" + Win(newPath).Replace("\\", "\\\\") + "\\\\mysql\\\\data", File.ReadAllText(newPath + "/mysql/das.ini"));
 
-                target.Post("post/deployClone", "{\"jvmms\":512,\"jvmmx\":2048,\"custom\":true,\"customPath\":\"" + Body(newPath) + "\",\"ipAddress\":\"" + target.Address +
-                                                "\",\"options\":[\"-Xss512k\"]}");
-                Node.WaitFor(() => !(bool)Operations(target)["deploying"], 90, "the deployment");
+                // Deployed twice: the second run finds the hosts file's backup and MySQL running from the first.
+                for (var run = 0; run < 2; run++)
+                {
+                    target.Post("post/deployClone", "{\"jvmms\":512,\"jvmmx\":2048,\"custom\":true,\"customPath\":\"" + Body(newPath) + "\",\"ipAddress\":\"" + target.Address +
+                                                    "\",\"options\":[\"-Xss512k\"]}");
+                    Node.WaitFor(() => !(bool)Operations(target)["deploying"], 90, "the deployment");
+                }
+                Assert.DoesNotContain("Deploy Clone Failed", target.Log);
 
                 var services = target.Dir + "/registry/LocalMachine/system/currentcontrolset/services/";
                 Assert.Contains(Win(newPath) + "\\tomcat\\bin\\tomcat8.exe&quot; //RS//DualShield", File.ReadAllText(services + "dualshield/values.xml"));

@@ -9,6 +9,8 @@ namespace DSAssist.Tests
         static int ProcessId(string key) =>
             int.Parse(System.Text.RegularExpressions.Regex.Match(File.ReadAllText(key), "name=\"ProcessId\"\\s*type=\"int\">(\\d+)<").Groups[1].Value);
 
+        static bool Ended(int pid) => !File.Exists("/proc/" + pid + "/stat") || File.ReadAllText("/proc/" + pid + "/stat").Contains(") Z ");
+
         [Fact]
         public void InstallStartsTheServiceReinstallReplacesItUninstallRemovesIt()
         {
@@ -22,8 +24,15 @@ namespace DSAssist.Tests
 
                 node.Shell("cd " + node.Bin + " && mono installutil.exe DSAssist.exe");
                 Assert.NotEqual(first, ProcessId(key));
-                Assert.True(!File.Exists("/proc/" + first + "/stat") || File.ReadAllText("/proc/" + first + "/stat").Contains(") Z "), "the first service still runs");
+                Assert.True(Ended(first), "the first service still runs");
                 Node.WaitFor(node.Answers, 30, "the reinstalled service to answer");
+
+                // Reinstalled while it is stopped: there is nothing to stop, and it runs again.
+                var second = ProcessId(key);
+                node.Shell("kill -TERM " + second, false);
+                Node.WaitFor(() => Ended(second), 30, "the service to stop");
+                node.Shell("cd " + node.Bin + " && mono installutil.exe DSAssist.exe");
+                Node.WaitFor(node.Answers, 30, "the service reinstalled while stopped to answer");
 
                 node.Shell("cd " + node.Bin + " && mono installutil.exe /u DSAssist.exe");
                 Assert.False(File.Exists(key));

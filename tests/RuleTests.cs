@@ -131,6 +131,14 @@ namespace DSAssist.Tests
             Assert.True(Alert.isEnabled);
             Assert.Equal("mail-secret", Alert.password);
             Assert.Equal(2525, Alert.smtp.Port);
+
+            // A blank database password is left out of the file and read back blank, with the other settings.
+            LocalMonitor.db_Password = "";
+            DataStore.SaveAll();
+            DataStore.readAll();
+            Assert.True(LocalMonitor.read_Config);
+            Assert.Equal("", LocalMonitor.db_Password);
+            Assert.Equal("users", LocalMonitor.skipErrors.Single().tn);
         }
 
         [Fact]
@@ -165,59 +173,8 @@ namespace DSAssist.Tests
             Assert.False(Alert.smtp.EnableSsl);
             Assert.Equal("smtp.test.local", Alert.smtp.Host);
         }
-        /// <summary>A packet of the file transfer: size, packet size, position, length, total sent, both hashes, data.</summary>
-        static byte[] Packet(int fileSize, int position, byte[] data, bool corrupt = false)
-        {
-            var packet = new byte[52 + data.Length];
-            BitConverter.GetBytes(fileSize).CopyTo(packet, 0);
-            BitConverter.GetBytes(packet.Length).CopyTo(packet, 4);
-            BitConverter.GetBytes(position).CopyTo(packet, 8);
-            BitConverter.GetBytes(data.Length).CopyTo(packet, 12);
-            BitConverter.GetBytes(position + data.Length).CopyTo(packet, 16);
-            using (var md5 = MD5.Create())
-            {
-                md5.ComputeHash(packet, 0, 20).CopyTo(packet, 20);
-                md5.ComputeHash(data).CopyTo(packet, 36);
-            }
-            data.CopyTo(packet, 52);
-            if (corrupt) packet[52] ^= 0xff;
-            return packet;
-        }
-
-        /// <summary>Sends a packet and returns the reply's status and resend position.</summary>
-        static Tuple<int, int> Exchange(Socket socket, byte[] packet)
-        {
-            socket.Send(packet);
-            var reply = new byte[256];
-            socket.Receive(reply);
-            using (var md5 = MD5.Create())
-                Assert.Equal(md5.ComputeHash(reply, 0, 16), reply.Skip(16).Take(16).ToArray());
-            return Tuple.Create(BitConverter.ToInt32(reply, 12), BitConverter.ToInt32(reply, 8));
-        }
-
-        [Fact]
-        public void FileTransferAsksAgainForACorruptOrMisorderedPacketAndKeepsTheGoodOnes()
-        {
-            var file = Path.GetTempFileName();
-            var listener = new Thread(() => DataStore.listenFileThread(file));
-            listener.Start();
-            var first = new byte[] { 1, 2, 3, 4, 5 };
-            var second = new byte[] { 6, 7, 8, 9, 10 };
-            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
-            {
-                Node.WaitFor(() => { try { socket.Connect("127.0.0.1", 8098); return true; } catch (SocketException) { return false; } }, 10, "the listener");
-                Assert.Equal(Tuple.Create(401, 0), Exchange(socket, Packet(10, 0, first, corrupt: true)));
-                Assert.Equal(Tuple.Create(123, 0), Exchange(socket, Packet(10, 5, second)));
-                Assert.Equal(0, Exchange(socket, Packet(10, 0, first)).Item1);
-                Assert.Equal(Tuple.Create(123, 5), Exchange(socket, Packet(10, 0, first)));
-                Assert.Equal(0, Exchange(socket, Packet(10, 5, second)).Item1);
-            }
-            Assert.True(listener.Join(10000));
-            Assert.Equal(first.Concat(second), File.ReadAllBytes(file));
-        }
-
-        /// <summary>A packet of the clone's transfer: size, packet size, position, length, total sent (64-bit), both hashes, data.</summary>
-        static byte[] ClonePacket(long fileSize, long position, byte[] data, bool corrupt = false)
+        /// <summary>A packet of both file transfers: size, packet size, position, length, total sent (64-bit), both hashes, data.</summary>
+        static byte[] Packet(long fileSize, long position, byte[] data, bool corrupt = false)
         {
             var packet = new byte[64 + data.Length];
             BitConverter.GetBytes(fileSize).CopyTo(packet, 0);
@@ -235,14 +192,38 @@ namespace DSAssist.Tests
             return packet;
         }
 
-        static Tuple<int, long> CloneExchange(Socket socket, byte[] packet)
+        /// <summary>Sends a packet in two parts, as TCP may hand it on, and returns the reply's status and resend position.</summary>
+        static Tuple<int, long> Exchange(Socket socket, byte[] packet)
         {
-            socket.Send(packet);
+            socket.Send(packet, 40, SocketFlags.None);
+            Thread.Sleep(100);
+            socket.Send(packet, 40, packet.Length - 40, SocketFlags.None);
             var reply = new byte[256];
             socket.Receive(reply);
             using (var md5 = MD5.Create())
                 Assert.Equal(md5.ComputeHash(reply, 0, 24), reply.Skip(24).Take(16).ToArray());
             return Tuple.Create(BitConverter.ToInt32(reply, 20), BitConverter.ToInt64(reply, 12));
+        }
+
+        [Fact]
+        public void FileTransferAsksAgainForACorruptOrMisorderedPacketAndKeepsTheGoodOnes()
+        {
+            var file = Path.GetTempFileName();
+            var listener = new Thread(() => DataStore.listenFileThread(file));
+            listener.Start();
+            var first = new byte[] { 1, 2, 3, 4, 5 };
+            var second = new byte[] { 6, 7, 8, 9, 10 };
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                Node.WaitFor(() => { try { socket.Connect("127.0.0.1", 8098); return true; } catch (SocketException) { return false; } }, 10, "the listener");
+                Assert.Equal(Tuple.Create(401, 0L), Exchange(socket, Packet(10, 0, first, corrupt: true)));
+                Assert.Equal(Tuple.Create(123, 0L), Exchange(socket, Packet(10, 5, second)));
+                Assert.Equal(0, Exchange(socket, Packet(10, 0, first)).Item1);
+                Assert.Equal(Tuple.Create(123, 5L), Exchange(socket, Packet(10, 0, first)));
+                Assert.Equal(0, Exchange(socket, Packet(10, 5, second)).Item1);
+            }
+            Assert.True(listener.Join(10000));
+            Assert.Equal(first.Concat(second), File.ReadAllBytes(file));
         }
 
         [Fact]
@@ -261,11 +242,11 @@ namespace DSAssist.Tests
             using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
                 Node.WaitFor(() => { try { socket.Connect("127.0.0.1", 8098); return true; } catch (SocketException) { return false; } }, 10, "the listener");
-                Assert.Equal(401, CloneExchange(socket, ClonePacket(size, 0, first, corrupt: true)).Item1);
-                Assert.Equal(Tuple.Create(123, 0L), CloneExchange(socket, ClonePacket(size, 50, second)));
-                Assert.Equal(0, CloneExchange(socket, ClonePacket(size, 0, first)).Item1);
-                Assert.Equal(Tuple.Create(123, 50L), CloneExchange(socket, ClonePacket(size, 0, first)));
-                Assert.Equal(0, CloneExchange(socket, ClonePacket(size, 50, second)).Item1);
+                Assert.Equal(401, Exchange(socket, Packet(size, 0, first, corrupt: true)).Item1);
+                Assert.Equal(Tuple.Create(123, 0L), Exchange(socket, Packet(size, 50, second)));
+                Assert.Equal(0, Exchange(socket, Packet(size, 0, first)).Item1);
+                Assert.Equal(Tuple.Create(123, 50L), Exchange(socket, Packet(size, 0, first)));
+                Assert.Equal(0, Exchange(socket, Packet(size, 50, second)).Item1);
             }
             Assert.True(DataStore.listeningThread.Join(10000));
             Assert.Equal(first.Concat(second), File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DSPackage.zip")));

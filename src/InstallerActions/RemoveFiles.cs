@@ -9,7 +9,7 @@ namespace InstallerActions
     {
         protected override void OnAfterUninstall(System.Collections.IDictionary savedState)
         {
-            foreach (string file in Directory.EnumerateFiles(Context.Parameters["path"].TrimEnd("\\".ToCharArray())).Where(x => !(x.Contains("exe") || x.Contains("dll"))))
+            foreach (string file in Directory.EnumerateFiles(Context.Parameters["path"].TrimEnd("\\".ToCharArray())).Where(x => !(Path.GetFileName(x).Contains(".exe") || Path.GetFileName(x).Contains(".dll"))))
             {
                 File.Delete(file);
             }

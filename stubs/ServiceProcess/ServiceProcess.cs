@@ -51,7 +51,12 @@ namespace System.ServiceProcess
 
         public string DisplayName => (string)Read("DisplayName") ?? ServiceName;
 
-        public ServiceControllerStatus Status =>
+        /// <summary>Read once, then kept until Refresh, as the service manager's controller keeps it.</summary>
+        public ServiceControllerStatus Status => (status ?? (status = LiveStatus)).Value;
+
+        private ServiceControllerStatus? status;
+
+        private ServiceControllerStatus LiveStatus =>
             IsAlive(Convert.ToInt32(Read("ProcessId") ?? 0)) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
 
         public bool CanStop => Status == ServiceControllerStatus.Running;
@@ -65,11 +70,18 @@ namespace System.ServiceProcess
                         .Select(s => new ServiceController((string)s.Read("ServiceName") ?? s.ServiceName)).ToArray();
         }
 
-        public void Refresh() { }
+        public void Refresh() { status = null; }
+
+        public void WaitForStatus(ServiceControllerStatus desired)
+        {
+            for (Refresh(); Status != desired; Refresh()) System.Threading.Thread.Sleep(250);
+        }
 
         /// <summary>Runs the ImagePath command line; returns before the program is ready.</summary>
         public void Start()
         {
+            if (LiveStatus == ServiceControllerStatus.Running)
+                throw new InvalidOperationException("Service " + ServiceName + " is already running");
             var words = SplitCommandLine((string)Read("ImagePath") ?? throw new InvalidOperationException("Service " + ServiceName + " was not found"));
             var program = words[0] = words[0].Replace('\\', '/');
             if (IsAssembly(program)) words.Insert(0, "mono");
@@ -85,10 +97,10 @@ namespace System.ServiceProcess
         /// <summary>Asks the service's process to end and gives it half a minute to do so.</summary>
         public void Stop()
         {
-            if (Status != ServiceControllerStatus.Running)
+            if (LiveStatus != ServiceControllerStatus.Running)
                 throw new InvalidOperationException("Service " + ServiceName + " is not running");
             Syscall.kill(Convert.ToInt32(Read("ProcessId")), Signum.SIGTERM);
-            for (var i = 0; i < 300 && Status == ServiceControllerStatus.Running; i++) System.Threading.Thread.Sleep(100);
+            for (var i = 0; i < 300 && LiveStatus == ServiceControllerStatus.Running; i++) System.Threading.Thread.Sleep(100);
         }
 
         private object Read(string value)

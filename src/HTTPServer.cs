@@ -18,8 +18,7 @@ namespace DSAssist
             try
             {
                 server.RegisterModule(new LocalSessionModule());
-                server.RegisterModule(new StaticFilesModule(AppDomain.CurrentDomain.BaseDirectory + "\\web",
-                    (Dictionary<string, string>) null, (Dictionary<string, string>) null, false));
+                server.RegisterModule(new StaticFilesModule(AppDomain.CurrentDomain.BaseDirectory + "\\web", null, null, false));
                 server.WithWebApiController<ApiControl>();
                 server.Module<StaticFilesModule>().UseRamCache = true;
                 server.Module<StaticFilesModule>().DefaultExtension = ".html";

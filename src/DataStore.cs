@@ -509,9 +509,9 @@ namespace DSAssist
                         {
                             try
                             {
-                                decimal myNumber = args.EntriesSaved * 100;
-                                decimal myNumber2 = args.EntriesTotal * 100;
-                                zipPercentage = (int)((myNumber / myNumber2) * 100);
+                                decimal saved = args.EntriesSaved * 100;
+                                decimal total = args.EntriesTotal * 100;
+                                zipPercentage = (int)((saved / total) * 100);
                                 cloneStatus = "Zipping DualShield Installation (" + zipPercentage + "%) Files: " + args.EntriesSaved + "/" + args.EntriesTotal;
                             }
                             catch (Exception ex)
@@ -658,17 +658,16 @@ namespace DSAssist
                             // 20-23  : Packet Status Flag --> 123 for resend, 0 for OK, 401 for resend
                             // 24-39  : md5 hash of packet header
                             // 40-255 : empty
-                            byte[] recieveHash = new byte[16];
-                            Array.Copy(rbuffer, 24, recieveHash, 0, 16);
+                            byte[] receivedHash = new byte[16];
+                            Array.Copy(rbuffer, 24, receivedHash, 0, 16);
                             var computedHash = md5.ComputeHash(rbuffer, 0, 24);
-                            var rHeaderHashOne = BitConverter.ToString(recieveHash);
-                            var computeHash = BitConverter.ToString(computedHash);
+                            var receivedHash_String = BitConverter.ToString(receivedHash);
+                            var computedHash_String = BitConverter.ToString(computedHash);
                             long resendPos = BitConverter.ToInt64(rbuffer, 0);
-                            var pktSize_ = BitConverter.ToInt32(rbuffer, 8);
                             var rbytesRead = BitConverter.ToInt64(rbuffer, 12);
                             var errorCode = BitConverter.ToInt32(rbuffer, 20); //Status Code
 
-                            if (comp.Compare(rHeaderHashOne,computeHash)!=0) // Detected Corrupted Packet
+                            if (comp.Compare(receivedHash_String,computedHash_String)!=0) // Detected Corrupted Packet
                             {
                                 if (pktSize > 1024)
                                 {
@@ -802,14 +801,13 @@ namespace DSAssist
                 // 24-39  : md5 hash of packet header
                 // 40-255 : empty
                 byte[] pHeaderHash = new byte[16];
-                byte[] serverHash = new byte[16];
-                byte[] computedHash = new byte[16];
+                byte[] dataHash = new byte[16];
                 byte[] computedPHeader = new byte[16];
                 MD5 md5 = MD5.Create();
                 string pHeaderHash_String = "";
-                string serverHash_String = "";
-                string computedHash_String = "";
-                string checkForBadPacket = "";
+                string dataHash_String = "";
+                string computedPHeader_String = "";
+                string bufferHash_String = "";
                 StringComparer comp = StringComparer.OrdinalIgnoreCase;//Header Hash Comparer
                 long bufferRPos = 0;//Position in buffer - Receive
                 long pktProgress = 0; // for server responses, 
@@ -824,7 +822,7 @@ namespace DSAssist
                     dataLength = BitConverter.ToInt32(buffer, 20); // Check Data payload size
                     bufferRPos = BitConverter.ToInt64(buffer, 24); // Check bytes recieved up until now
                     Array.Copy(buffer, 32, pHeaderHash, 0, 16); // Extract packet header hash 
-                    Array.Copy(buffer, 48, serverHash, 0, 16); // Extract packet data hash
+                    Array.Copy(buffer, 48, dataHash, 0, 16); // Extract packet data hash
 
                     // Sanity checks before hashing
                     if (pktSize < 0 || dataLength < 0 || pktSize > 10485760 || dataLength > 10485696)
@@ -838,9 +836,9 @@ namespace DSAssist
                         var bufferHash = md5.ComputeHash(buffer, 64, dataLength); // from 64 to end of payload
                         // Convert to readable strings for comparison
                         pHeaderHash_String = BitConverter.ToString(pHeaderHash);
-                        computedHash_String = BitConverter.ToString(computedPHeader);
-                        serverHash_String = BitConverter.ToString(serverHash);
-                        checkForBadPacket = BitConverter.ToString(bufferHash);
+                        computedPHeader_String = BitConverter.ToString(computedPHeader);
+                        dataHash_String = BitConverter.ToString(dataHash);
+                        bufferHash_String = BitConverter.ToString(bufferHash);
 
 
 
@@ -863,7 +861,7 @@ namespace DSAssist
                         clientSock.Send(sentbuffer); // Send Response
                         badChksum = false;
                     }
-                    else if (comp.Compare(pHeaderHash_String, computedHash_String) == 0 && comp.Compare(serverHash_String, checkForBadPacket)==0)
+                    else if (comp.Compare(pHeaderHash_String, computedPHeader_String) == 0 && comp.Compare(dataHash_String, bufferHash_String)==0)
                     {
                         if (pkt_Expect + dataLength == bufferRPos && pktProgress + dataLength == bufferRPos)//Packet integrity verified, Can write to file
                         {                                                                                          //AND checked with previously written sequence numbers
@@ -1098,9 +1096,9 @@ namespace DSAssist
                         {
                             try
                             {
-                                decimal myNumber = args.EntriesExtracted * 100;
-                                decimal myNumber2 = args.EntriesTotal * 100;
-                                zipPercentage = (int)((myNumber / myNumber2) * 100);
+                                decimal extracted = args.EntriesExtracted * 100;
+                                decimal total = args.EntriesTotal * 100;
+                                zipPercentage = (int)((extracted / total) * 100);
                                 cloneStatus = "Unpacking DualShield (" + zipPercentage + "%) Files: " + args.EntriesExtracted + "/" + args.EntriesTotal;
                             }
                             catch (Exception) { }
@@ -1236,7 +1234,6 @@ namespace DSAssist
                 pro.StartInfo.RedirectStandardOutput = true;
                 pro.StartInfo.RedirectStandardInput = false;
                 pro.StartInfo.RedirectStandardError = true;
-                ServiceInstaller installer = new ServiceInstaller();
                 pro.Start();
                 pro.StandardOutput.ReadToEnd(); // prevents deadlock with output as we recieve it all at once at the end...
                 pro.StandardError.ReadToEnd();
@@ -1310,12 +1307,12 @@ namespace DSAssist
                 //Create Shortcut on users desktop
                 try
                 {
-                    string tomcatPath = @"C:\Users\Public\Desktop\DualShield Management Console.url";
-                    if (File.Exists(tomcatPath))
+                    string shortcutPath = @"C:\Users\Public\Desktop\DualShield Management Console.url";
+                    if (File.Exists(shortcutPath))
                     {
-                        File.Delete(tomcatPath);
+                        File.Delete(shortcutPath);
                     }
-                    StreamWriter sw = new StreamWriter(tomcatPath, true);
+                    StreamWriter sw = new StreamWriter(shortcutPath, true);
                     sw.WriteLine("[InternetShortcut]");
                     sw.WriteLine("URL=https://" + LocalMonitor.currentFQDN + (LocalMonitor.dualshield_Version > 599 ? ":8073/dac" : ":8073/dmc"));
                     sw.WriteLine("Icon=" + dsPath + @"\tomcat\webapps\ROOT\favicon.ico");
@@ -1557,7 +1554,7 @@ namespace DSAssist
                 {
                     long totalSent = 0;
                     long progress = 0;
-                    reader.BaseStream.Seek((long)progress, SeekOrigin.Begin);
+                    reader.BaseStream.Seek(progress, SeekOrigin.Begin);
                     while ((bytesRead = reader.Read(buffer, 64, dataLength)) > 0)//dataLength, inner data payload max length
                     {
 
@@ -1567,26 +1564,25 @@ namespace DSAssist
                         BitConverter.GetBytes(progress).CopyTo(buffer, 12);
                         BitConverter.GetBytes(bytesRead).CopyTo(buffer, 20);
                         BitConverter.GetBytes(totalSent).CopyTo(buffer, 24);
-                        byte[] firstHashEighty = md5.ComputeHash(buffer, 0, 32);
-                        byte[] secondHash = md5.ComputeHash(buffer, 64, bytesRead);
-                        firstHashEighty.CopyTo(buffer, 32);
-                        secondHash.CopyTo(buffer, 48);
+                        byte[] hashHeader = md5.ComputeHash(buffer, 0, 32);
+                        byte[] hashData = md5.ComputeHash(buffer, 64, bytesRead);
+                        hashHeader.CopyTo(buffer, 32);
+                        hashData.CopyTo(buffer, 48);
                         otherClientSock.Send(buffer);//Send Packet
                         try
                         {
                             otherClientSock.ReceiveTimeout = 5000;
                             otherClientSock.Receive(rbuffer);//Receive Packet (256b)
-                            byte[] hashEighty = new byte[16];
-                            Array.Copy(rbuffer,24,hashEighty, 0, 16);
+                            byte[] receivedHash = new byte[16];
+                            Array.Copy(rbuffer,24,receivedHash, 0, 16);
                             var computedHash = md5.ComputeHash(rbuffer, 0, 24);
-                            var clientPacket = BitConverter.ToString(hashEighty);
-                            var serverCalculated = BitConverter.ToString(computedHash);
+                            var receivedHash_String = BitConverter.ToString(receivedHash);
+                            var computedHash_String = BitConverter.ToString(computedHash);
                             var expectedPos = BitConverter.ToInt64(rbuffer, 0);
-                            var pktsizeR = BitConverter.ToInt32(rbuffer, 8);
                             var rbytesRead = BitConverter.ToInt64(rbuffer, 12);
                             var error = BitConverter.ToInt32(rbuffer, 20); // 123 to Resend, 401 Packet has become corrupt
 
-                            if (!(comp.Compare(clientPacket, serverCalculated) == 0))//Detected Corrupted Packet
+                            if (!(comp.Compare(receivedHash_String, computedHash_String) == 0))//Detected Corrupted Packet
                                                                                       //response for packet with mismatched checksum
                             {
                                 if (pktSize > 1024)
@@ -1626,7 +1622,7 @@ namespace DSAssist
                                     counter += 1;
                                 }
                             }
-                            reader.BaseStream.Seek((long)progress, SeekOrigin.Begin);  //Seek to last sent packets position
+                            reader.BaseStream.Seek(progress, SeekOrigin.Begin);  //Seek to last sent packets position
                             decimal percentage = (decimal)totalSent / (decimal)fileSize * 100;
                             sendOtherFileStatus = "Transfering "+filepath+": (" + (int)percentage + "%)";
                             if (totalSent >= fileSize) break;//Completed successfully - With one last out of bounds progress indicator, exit loop
@@ -1704,15 +1700,14 @@ namespace DSAssist
                 ReceivePacket(otherClientSock, buffer);//Recieve first packet and signal
                 transferSize = BitConverter.ToInt64(buffer, 0);
                 //Set recieve hashes and comparer
-                byte[] hashEighty = new byte[16];
-                byte[] ClienthashOne = new byte[16];
-                byte[] serverHashOne = new byte[16];
-                byte[] serverHashTwo = new byte[16];
+                byte[] pHeaderHash = new byte[16];
+                byte[] dataHash = new byte[16];
+                byte[] computedPHeader = new byte[16];
                 MD5 md5 = MD5.Create();
-                string rHeaderHashOne = "";
-                string rHeaderHashTwo = "";
-                string serverHashOne_String = "";
-                string serverHashTwo_String = "";
+                string pHeaderHash_String = "";
+                string computedPHeader_String = "";
+                string dataHash_String = "";
+                string bufferHash_String = "";
                 StringComparer comp = StringComparer.OrdinalIgnoreCase;  //Header hash comparer
 
 
@@ -1728,8 +1723,8 @@ namespace DSAssist
                     pkt_Expect = BitConverter.ToInt64(buffer, 12);
                     dataLength = BitConverter.ToInt32(buffer, 20);
                     bufferRPos = BitConverter.ToInt64(buffer, 24);
-                    Array.Copy(buffer, 32, ClienthashOne, 0, 16); // Extract packet header hash 
-                    Array.Copy(buffer, 48, serverHashOne, 0, 16); // Extract packet data hash
+                    Array.Copy(buffer, 32, pHeaderHash, 0, 16); // Extract packet header hash 
+                    Array.Copy(buffer, 48, dataHash, 0, 16); // Extract packet data hash
 
                     // Sanity checks
                     if (pktSize < 0 || dataLength < 0 || pktSize > 10485760 || dataLength > 10485696)
@@ -1742,12 +1737,12 @@ namespace DSAssist
                     //Calculate reciept hash and verify packet through header chksum and data chksum
                     if (!badChksum)
                     {
-                        serverHashTwo = md5.ComputeHash(buffer, 0, 32);//Computed Header Hash
-                        var computedBufferHash = md5.ComputeHash(buffer, 64, dataLength); // from 64 to end of payload
-                        rHeaderHashOne = BitConverter.ToString(ClienthashOne);
-                        rHeaderHashTwo = BitConverter.ToString(serverHashTwo);
-                        serverHashOne_String = BitConverter.ToString(serverHashOne);
-                        serverHashTwo_String = BitConverter.ToString(computedBufferHash);
+                        computedPHeader = md5.ComputeHash(buffer, 0, 32);//Computed Header Hash
+                        var bufferHash = md5.ComputeHash(buffer, 64, dataLength); // from 64 to end of payload
+                        pHeaderHash_String = BitConverter.ToString(pHeaderHash);
+                        computedPHeader_String = BitConverter.ToString(computedPHeader);
+                        dataHash_String = BitConverter.ToString(dataHash);
+                        bufferHash_String = BitConverter.ToString(bufferHash);
                     }
 
                     //Compare header hash and packet integrity checksum
@@ -1760,7 +1755,7 @@ namespace DSAssist
                         otherClientSock.Send(sentbuffer);
                         badChksum = false;
                     }
-                    else if (comp.Compare(rHeaderHashOne, rHeaderHashTwo) == 0 && comp.Compare(serverHashOne_String, serverHashTwo_String) == 0)
+                    else if (comp.Compare(pHeaderHash_String, computedPHeader_String) == 0 && comp.Compare(dataHash_String, bufferHash_String) == 0)
                     {
                         if (pkt_Expect + dataLength == bufferRPos && pktProgress + dataLength == bufferRPos)//Packet integrity verified
                         {

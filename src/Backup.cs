@@ -80,24 +80,24 @@ namespace DSAssist
 
         public static void BackupNow(string backupLocation, bool excludeLogAndHistory)
         {
-            var states = BackupSettingsAndStatus.Enabled;
+            var wasEnabled = BackupSettingsAndStatus.Enabled;
             BackupSettingsAndStatus.Enabled = false;
             if (!string.IsNullOrWhiteSpace(backupLocation))
             {
                 if (!Directory.Exists(backupLocation))
                 {
-                    BackupSettingsAndStatus.Enabled = states;
+                    BackupSettingsAndStatus.Enabled = wasEnabled;
                     BackupSettingsAndStatus.BackupStatus = "Error: Backup location does not exist!";
                     DataStore.WriteLog(BackupSettingsAndStatus.BackupStatus);
                     return;
                 }
 
                 RunBackup(backupLocation, excludeLogAndHistory);
-                BackupSettingsAndStatus.Enabled = states;
+                BackupSettingsAndStatus.Enabled = wasEnabled;
             }
             else
             {
-                BackupSettingsAndStatus.Enabled = states;
+                BackupSettingsAndStatus.Enabled = wasEnabled;
                 BackupSettingsAndStatus.BackupStatus = "Error: Backup location cannot be blank!";
                 DataStore.WriteLog(BackupSettingsAndStatus.BackupStatus);
             }

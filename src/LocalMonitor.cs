@@ -1002,13 +1002,13 @@ namespace DSAssist
                 if (local.ip != server.ip) { continue; } //we're only allowed to resolve local replication errors
                 if (!server.isError) { continue; }
                 int ch = 0;
-                foreach (var schannel in server.SQLErrno)
+                foreach (var sqlErrno in server.SQLErrno)
                 {
-                    if (schannel == null) { ch++; continue; }
+                    if (sqlErrno == null) { ch++; continue; }
                     bool doSkip = false;
                     foreach (var error in skipErrors)
                     {
-                        if (error.id.Equals(schannel) || error.id.Trim() == "*")
+                        if (error.id.Equals(sqlErrno) || error.id.Trim() == "*")
                         {
                             if (error.tn.Trim() == "*" || getTableFromSqlError(server.SQLError[ch]).ToLower() == error.tn.Trim().ToLower())
                             {
@@ -1034,7 +1034,7 @@ namespace DSAssist
                                 "SET GLOBAL sql_slave_skip_counter = 1; " +
                                 "start slave for channel \"" + channelName + "\";", conn);
                             MySqlDataReader rdr2 = cmd2.ExecuteReader();
-                            DataStore.WriteLog("Skipped Error on " + server.ip + " - Error Code: " + schannel + " For Channel: " + server.SQLChannelError[ch]);
+                            DataStore.WriteLog("Skipped Error on " + server.ip + " - Error Code: " + sqlErrno + " For Channel: " + server.SQLChannelError[ch]);
                             conn.Close();
                             server.overrideReset();
                         }

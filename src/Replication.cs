@@ -77,7 +77,7 @@ namespace DSAssist
                 DataStore.WriteLog(DataStore.clusterDestructionStatus);
                 
                 string[] dasconfig = File.ReadAllLines(das);
-                List<string> tempb = new List<string>();
+                List<string> keptLines = new List<string>();
                 string[] exclude = new string[]
                 {
                     "server-id",
@@ -108,7 +108,7 @@ namespace DSAssist
 
                     if(!excluded)
                     {
-                        tempb.Add(s);
+                        keptLines.Add(s);
                     }
                 }
                 
@@ -120,7 +120,7 @@ namespace DSAssist
                 DataStore.clusterDestructionStatus = "Saving modified das ini file";
                 DataStore.WriteLog(DataStore.clusterDestructionStatus);
                 
-                File.WriteAllLines(das, tempb);
+                File.WriteAllLines(das, keptLines);
                 
                 LocalMonitor.service_MySQL.Start();
                 DataStore.clusterDestructionStatus = "Modify Local MySQL Config - Starting Local MySQL Process";
@@ -304,21 +304,21 @@ namespace DSAssist
                 while (dataReader.Read())
                 {
                     int counter = 0;
-                    String[] temp1 = new String[dataReader.FieldCount];
-                    String[] temp2 = new String[dataReader.FieldCount];
+                    String[] values = new String[dataReader.FieldCount];
+                    String[] columns = new String[dataReader.FieldCount];
                         
                     DataTable schemaTable = dataReader.GetSchemaTable();
                     for (; counter < dataReader.FieldCount; counter++)
                     {
-                        temp1[counter] = dataReader[counter] + "";
-                        temp2[counter] = (string)schemaTable.Select()[counter]["ColumnName"];
-                        if (temp2[counter].Equals("File"))
+                        values[counter] = dataReader[counter] + "";
+                        columns[counter] = (string)schemaTable.Select()[counter]["ColumnName"];
+                        if (columns[counter].Equals("File"))
                         {
-                            result.log = temp1[counter];
+                            result.log = values[counter];
                         }
-                        else if (temp2[counter].Equals("Position"))
+                        else if (columns[counter].Equals("Position"))
                         {
-                            result.logpos = temp1[counter];
+                            result.logpos = values[counter];
                             break;
                         }
                     }

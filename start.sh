@@ -1,5 +1,5 @@
 #!/bin/bash
-# Starts DSAssist on this machine as the service manager would (J1): builds it, sets up the stand-in
+# Starts DSAssist on this machine as the service manager would: builds it, sets up the stand-in
 # install of the watched server at $DS_INSTALL (all lower-case) with its MySQL and services, then runs
 # the service under Mono with the service-manager stand-in beside the exe. Ctrl-C stops it.
 set -e

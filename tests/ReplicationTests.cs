@@ -39,7 +39,7 @@ namespace DSAssist.Tests
 
     /// <summary>
     /// Two nodes, each in a namespace of its own with its install and service, made a cluster through their routes as
-    /// the console does it (J10): DualShield stopped, each node checked and configured in turn, then each made a node
+    /// the console does it: DualShield stopped, each node checked and configured in turn, then each made a node
     /// of the other with all the results, and DualShield started again.
     /// </summary>
     public sealed class ReplicationClusterFixture : IDisposable
@@ -102,7 +102,7 @@ namespace DSAssist.Tests
         }
     }
 
-    /// <summary>Setting up, repairing and rebuilding a cluster of two nodes (J10, J12, J13).</summary>
+    /// <summary>Setting up, repairing and rebuilding a cluster of two nodes.</summary>
     public class ReplicationClusterTests : IClassFixture<ReplicationClusterFixture>
     {
         readonly ReplicationClusterFixture cluster;
